@@ -1,0 +1,9 @@
+namespace DordaVik.Entity.Mobile
+{
+    /// <summary>
+    /// Has no members yet.
+    /// </summary>
+    class MobilePatientInfo
+    {
+    }
+}

@@ -1,0 +1,17 @@
+using DordaVik.Entity.BaseLine.Request;
+
+namespace DordaVik.Entity.WorkInjury.Request
+{
+    /// <summary>
+    /// This type is separate from Insu.Request.RequestQ002 and does not inherit from ReqBase1101.
+    /// Its only property is named MdtrtcertType but is serialized as psn_no.
+    /// </summary>
+    class RequestQ002
+    {
+        /// <summary>
+        /// 人员编号
+        /// </summary>
+        [Newtonsoft.Json.JsonProperty("psn_no")]
+        public string MdtrtcertType { get; set; }
+    }
+}
