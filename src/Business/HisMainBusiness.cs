@@ -146,7 +146,7 @@ namespace DordaVik.Business
             inf.cloudImage.collectServerUrl = JsonHelper.getDestValue(jo, "cloudImage.collectserverurl");
             inf.cloudImage.medPreServerUrl = JsonHelper.getDestValue(jo, "cloudImage.medpreserverurl");
             inf.cloudImage.apiKey = JsonHelper.getDestValue(jo, "cloudImage.apikey");
-            inf.oneCodePay.url = JsonHelper.getDestValue(jo, "oneCodePay.url ");
+            inf.oneCodePay.url = JsonHelper.getDestValue(jo, "oneCodePay.url");
             inf.oneCodePay.businessSystemNO = JsonHelper.getDestValue(jo, "oneCodePay.businessSystemNO");
             inf.oneCodePay.businessSystemKey = JsonHelper.getDestValue(jo, "oneCodePay.businessSystemKey");
             inf.cainfo = "";

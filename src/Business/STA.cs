@@ -7,7 +7,6 @@ using Newtonsoft.Json.Linq;
 using DordaVik.Helper;
 using DordaVik.Common;
 using DordaVik.Variables;
-using DordaVik.Access;
 using DordaVik.Entity;
 using DordaVik.CardReaders;
 

@@ -1,5 +1,4 @@
 using DordaVik.Common;
-using DordaVik.Resolver;
 
 namespace DordaVik.Entity
 {

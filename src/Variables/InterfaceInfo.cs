@@ -1,4 +1,3 @@
-using biz.registration.acount.parameter.requestbean;
 using System.ComponentModel.DataAnnotations;
 
 namespace DordaVik.Variables

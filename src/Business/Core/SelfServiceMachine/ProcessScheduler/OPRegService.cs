@@ -1,7 +1,6 @@
 using Newtonsoft.Json.Linq;
 using DordaVik.Business.Core.SelfServiceMachine.Process.OutPat;
 using DordaVik.Business.Core.SelfServiceMachine.Process.ReadCard;
-using DordaVik.ThirdPartInterface;
 using DordaVik.Variables;
 
 namespace DordaVik.Business.Core.SelfServiceMachine.ProcessScheduler

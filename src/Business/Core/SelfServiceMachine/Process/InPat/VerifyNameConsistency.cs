@@ -1,7 +1,5 @@
 using Newtonsoft.Json.Linq;
 using DordaVik.Helper;
-using DordaVik.ThirdPartInterface;
-using DordaVik.ThirdPartInterface.HIS;
 using DordaVik.Variables;
 using System;
 

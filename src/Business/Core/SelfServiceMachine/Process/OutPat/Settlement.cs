@@ -1,7 +1,6 @@
 using Newtonsoft.Json.Linq;
 using DordaVik.Helper;
 using DordaVik.Variables;
-using DordaVik.WebService;
 using System;
 
 namespace DordaVik.Business.Core.SelfServiceMachine.Process.OutPat

@@ -1,0 +1,4 @@
+namespace DordaVik.FormSetter
+{
+    public class GridViewSetterBase : Entity.EntityBase { }
+}

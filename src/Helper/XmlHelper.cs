@@ -1,0 +1,6 @@
+namespace DordaVik.Helper
+{
+    public class XmlHelper
+    {
+    }
+}

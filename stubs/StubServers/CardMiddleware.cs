@@ -1,0 +1,9 @@
+namespace StubServers
+{
+    public static class CardMiddleware
+    {
+        public static void Map(WebApplication app)
+        {
+        }
+    }
+}

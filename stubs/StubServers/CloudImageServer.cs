@@ -1,0 +1,9 @@
+namespace StubServers
+{
+    public static class CloudImageServer
+    {
+        public static void Map(WebApplication app)
+        {
+        }
+    }
+}

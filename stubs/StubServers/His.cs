@@ -1,0 +1,9 @@
+namespace StubServers
+{
+    public static class His
+    {
+        public static void Map(WebApplication app)
+        {
+        }
+    }
+}

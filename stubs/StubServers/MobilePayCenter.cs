@@ -1,0 +1,9 @@
+namespace StubServers
+{
+    public static class MobilePayCenter
+    {
+        public static void Map(WebApplication app)
+        {
+        }
+    }
+}

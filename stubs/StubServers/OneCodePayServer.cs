@@ -1,0 +1,9 @@
+namespace StubServers
+{
+    public static class OneCodePayServer
+    {
+        public static void Map(WebApplication app)
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace StubServers
+{
+    public static class Platform
+    {
+        public static void Map(WebApplication app)
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace StubServers
+{
+    public static class PresCirCenter
+    {
+        public static void Map(WebApplication app)
+        {
+        }
+    }
+}
