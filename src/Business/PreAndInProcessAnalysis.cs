@@ -76,9 +76,9 @@ namespace DordaVik.Business
                 JObject encounter = (JObject)(jaEncounter.FirstOrDefault(e => (string)e["mdtrt_id"] == pat.mdtrtID && !string.IsNullOrEmpty(pat.mdtrtID))
                     ?? jaEncounter[0]).DeepClone();
                 encounter["mdtrt_id"] = valueOr(pat.mdtrtID, encounter["mdtrt_id"]);
-                encounter["medins_id"] = Global.inf.hospitalNO;
-                encounter["medins_name"] = Global.inf.hospitalName;
-                encounter["medins_admdvs"] = Global.inf.areaCode;
+                encounter["medins_id"] = valueOr(Global.inf.hospitalNO, encounter["medins_id"]);
+                encounter["medins_name"] = valueOr(Global.inf.hospitalName, encounter["medins_name"]);
+                encounter["medins_admdvs"] = valueOr(Global.inf.areaCode, encounter["medins_admdvs"]);
                 encounter["medins_type"] = valueOr(pat.preAndInPro.MedInsType, encounter["medins_type"]);
                 encounter["medins_lv"] = valueOr(pat.preAndInPro.MedInsLevel, valueOr(Global.inf.hospitalLevel, encounter["medins_lv"]));
                 encounter["insutype"] = valueOr(pat.insuType, encounter["insutype"]);
@@ -99,7 +99,7 @@ namespace DordaVik.Business
                 patient["fsi_encounter_dtos"] = new JArray(encounter);
 
                 JObject data = new JObject();
-                data.Add("syscode", Global.inf.hospitalNO);
+                data.Add("syscode", valueOr(Global.inf.hospitalNO, null));
                 data.Add("task_id", Guid.NewGuid().ToString("N"));
                 data.Add("trig_scen", trigScen);
                 data.Add("rule_ids", new JArray());
