@@ -22,8 +22,8 @@ namespace DordaVik.Forms
 
         private static readonly string[,] baseItems =
         {
-            { "psn_name", "姓名" }, { "gend", "性别" }, { "brdy", "出生日期" }, { "age", "年龄" },
-            { "psn_no", "人员编号" }, { "psn_cert_type", "证件类型" }, { "certno", "证件号码" }, { "naty", "民族" }
+            { "psn_name", "姓名" }, { "gend", "性别" }, { "age", "年龄" }, { "brdy", "出生日期" },
+            { "psn_no", "人员编号" }, { "naty", "民族" }, { "psn_cert_type", "证件类型" }, { "certno", "证件号码" }
         };
 
         public PatientInsuInfo(JObject convertedPatInfo)
@@ -45,9 +45,10 @@ namespace DordaVik.Forms
             GroupBox gbBase = new GroupBox { Text = "基本信息", Location = new Point(12, 8), Size = new Size(736, 90) };
             for (int i = 0; i < baseItems.GetLength(0); i++)
             {
-                int x = 10 + (i % 4) * 180, y = 24 + (i / 4) * 30;
+                // 最右一栏较宽，放证件号码
+                int x = 10 + (i % 4) * 170, y = 24 + (i / 4) * 30, w = i % 4 == 3 ? 140 : 98;
                 gbBase.Controls.Add(new Label { Text = baseItems[i, 1] + "：", Location = new Point(x, y), Size = new Size(70, 23), TextAlign = ContentAlignment.MiddleRight });
-                gbBase.Controls.Add(new Label { Text = JsonHelper.getDestValue(output, "baseinfo." + baseItems[i, 0]), Location = new Point(x + 70, y), Size = new Size(108, 23), TextAlign = ContentAlignment.MiddleLeft });
+                gbBase.Controls.Add(new Label { Text = JsonHelper.getDestValue(output, "baseinfo." + baseItems[i, 0]), Location = new Point(x + 70, y), Size = new Size(w, 23), TextAlign = ContentAlignment.MiddleLeft });
             }
             Controls.Add(gbBase);
 
@@ -84,7 +85,8 @@ namespace DordaVik.Forms
             {
                 Location = location, Size = size, ReadOnly = true, MultiSelect = false,
                 AllowUserToAddRows = false, AllowUserToDeleteRows = false, RowHeadersVisible = false,
-                SelectionMode = DataGridViewSelectionMode.FullRowSelect, AutoGenerateColumns = false
+                SelectionMode = DataGridViewSelectionMode.FullRowSelect, AutoGenerateColumns = false,
+                AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill
             };
         }
 
@@ -95,7 +97,7 @@ namespace DordaVik.Forms
             for (int i = 0; i < cols.GetLength(0); i++)
             {
                 dt.Columns.Add(cols[i, 0]);
-                dgv.Columns.Add(new DataGridViewTextBoxColumn { Name = cols[i, 0], DataPropertyName = cols[i, 0], HeaderText = cols[i, 1], SortMode = DataGridViewColumnSortMode.NotSortable });
+                dgv.Columns.Add(new DataGridViewTextBoxColumn { Name = cols[i, 0], DataPropertyName = cols[i, 0], HeaderText = cols[i, 1], SortMode = DataGridViewColumnSortMode.NotSortable, FillWeight = i == 0 ? 170 : 100 });
             }
             foreach (JToken row in rows ?? new JArray())
             {
