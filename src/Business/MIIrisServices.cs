@@ -373,13 +373,25 @@ namespace DordaVik.Business
         }
 
         /// <summary>
-        /// 结算信息编码转换：中心返回值（2206/2303）的output转换为 {setlinfo, setldetail}，代码旁加 “字段_name”
+        /// 结算信息编码转换：中心返回值（2206/2303）转换为 {output:{setlinfo, setldetail}}，代码旁加 “字段_name”
         /// </summary>
         public int convertSettlementWithInsuCode(JObject joCenterRtn, out string outParam)
         {
             JObject jo = keys();
             jo.Add("output", joCenterRtn.SelectToken("output"));
             return invokeInsu(CONVERT_SETTLEMENT, "结算信息编码转换", jo, out outParam);
+        }
+        #endregion
+
+        #region 字典
+        /// <summary>
+        /// 平台字典（insutype、med_type、psn_setlway、dise …），outParam 为 {data:[{Code,Name}]}
+        /// </summary>
+        public int getDictionary(string type, out string outParam)
+        {
+            JObject jo = new JObject();
+            jo.Add("type", type);
+            return invokeInsu(QUERY_DICTIONARY, "获取字典", jo, out outParam);
         }
         #endregion
     }

@@ -11,7 +11,7 @@ namespace DordaVik.Tests
     /// Each test uses its own admission, operator and workstation so the shared state file does not mix them.
     /// </summary>
     [Collection("servers")]
-    public class PlatformTests
+    public class PlatformTests : System.IDisposable
     {
         readonly MIIrisServices mis = new MIIrisServices();
         string msg;
@@ -25,6 +25,9 @@ namespace DordaVik.Tests
             Global.user.ID = "h3-tester";
             Global.curEvt.mac = "00-H3-00";
         }
+
+        // the operator is kept across calls once set (HisMainBusiness.getSessionInfo), so later tests start without one
+        public void Dispose() => Global.user.ID = "";
 
         static void Visit(int adm, string mdtrtID)
         {
