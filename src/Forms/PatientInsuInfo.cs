@@ -8,7 +8,7 @@ using DordaVik.Helper;
 namespace DordaVik.Forms
 {
     /// <summary>
-    /// 展示 1101 人员信息（经平台编码转换）：基本信息、参保信息、身份信息；
+    /// 展示 1101 人员信息（经平台 09010054 编码转换，result 下 baseinfo、insuinfo、idetinfo）：基本信息、参保信息、身份信息；
     /// 确定后 insuInfoIndex、idInfoIndex 为所选行在 output.insuinfo、output.idetinfo 中的序号。
     /// </summary>
     public class PatientInsuInfo : Form
@@ -40,7 +40,7 @@ namespace DordaVik.Forms
             JObject output = new JObject();
             int rc = JsonHelper.parseIrisRtnValue(convertedPatInfo, out err);
             if (rc == 0)
-                output = JObject.Parse(JsonHelper.getDestValue(convertedPatInfo, "result.output"));
+                output = JObject.Parse(JsonHelper.getDestValue(convertedPatInfo, "result"));
 
             GroupBox gbBase = new GroupBox { Text = "基本信息", Location = new Point(12, 8), Size = new Size(736, 90) };
             for (int i = 0; i < baseItems.GetLength(0); i++)
@@ -48,7 +48,7 @@ namespace DordaVik.Forms
                 // 最右一栏较宽，放证件号码
                 int x = 10 + (i % 4) * 170, y = 24 + (i / 4) * 30, w = i % 4 == 3 ? 140 : 98;
                 gbBase.Controls.Add(new Label { Text = baseItems[i, 1] + "：", Location = new Point(x, y), Size = new Size(70, 23), TextAlign = ContentAlignment.MiddleRight });
-                gbBase.Controls.Add(new Label { Text = JsonHelper.getDestValue(output, "baseinfo." + baseItems[i, 0]), Location = new Point(x + 70, y), Size = new Size(w, 23), TextAlign = ContentAlignment.MiddleLeft });
+                gbBase.Controls.Add(new Label { Text = value(output["baseinfo"], baseItems[i, 0]), Location = new Point(x + 70, y), Size = new Size(w, 23), TextAlign = ContentAlignment.MiddleLeft });
             }
             Controls.Add(gbBase);
 
@@ -102,10 +102,16 @@ namespace DordaVik.Forms
             foreach (JToken row in rows ?? new JArray())
             {
                 DataRow dr = dt.NewRow();
-                for (int i = 0; i < cols.GetLength(0); i++) dr[i] = (row[cols[i, 0]] ?? "").ToString();
+                for (int i = 0; i < cols.GetLength(0); i++) dr[i] = value(row, cols[i, 0]);
                 dt.Rows.Add(dr);
             }
             dgv.DataSource = dt;
+        }
+
+        // 平台转换后代码字段旁有“字段名_name”的名称，有名称显示名称
+        private static string value(JToken row, string field)
+        {
+            return ((row as JObject)?[field + "_name"] ?? (row as JObject)?[field] ?? "").ToString();
         }
 
         private void btnOK_Click(object sender, EventArgs e)

@@ -8,7 +8,8 @@ using DordaVik.Variables;
 namespace DordaVik.Forms
 {
     /// <summary>
-    /// 展示（经平台转换的）结算金额，可勾选启用一码付；确定后写入 Global.Set 的各项支付金额。
+    /// 展示经平台转换的结算信息（convertSettlementWithInsuCode 的 {output:{setlinfo, setldetail}}）的金额，可勾选启用一码付；
+    /// 确定后写入 Global.Set 的各项支付金额。
     /// </summary>
     public class SettlementInfo : Form
     {
@@ -41,7 +42,7 @@ namespace DordaVik.Forms
             setlinfo = JObject.Parse(JsonHelper.getDestValue(settlement, "output.setlinfo"));
             Controls.Add(new Label
             {
-                Text = "险种类型：" + JsonHelper.getDestValue(setlinfo, "insutype") + "    人员类别：" + JsonHelper.getDestValue(setlinfo, "psn_type")
+                Text = "险种类型：" + JsonHelper.getDestValue(setlinfo, "insutype_name") + "    人员类别：" + JsonHelper.getDestValue(setlinfo, "psn_type_name")
                      + "    结算ID：" + JsonHelper.getDestValue(setlinfo, "setl_id"),
                 Location = new Point(12, 12), Size = new Size(636, 23)
             });
