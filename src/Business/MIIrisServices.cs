@@ -40,6 +40,7 @@ namespace DordaVik.Business
         public const string CONVERT_SETTLEMENT = "09010056";     // 结算信息编码转换
         public const string QUERY_MAPPING = "09010060";          // 查询HIS项目与医保目录对照
         public const string SAVE_MAPPING = "09010061";           // 保存HIS项目与医保目录对照
+        public const string QUERY_DIRECTORY = "09010062";        // 查询医保目录（{keyword, HisType} -> data:[MedInsuDirectory列]）
         #endregion
 
         InvokeHelper invoker = new InvokeHelper();

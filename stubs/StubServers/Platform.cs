@@ -4,9 +4,10 @@
 // handler(params) -> result); other files add codes to Handlers from a [ModuleInitializer] in their
 // own part of this partial class. Everything is kept in SQLite: sign records, registrations,
 // patient insurance info, fee lines, settlements (BS_MedInsuSettlement, read by the SQL in
-// InsuBusiness.cs through 09010047), settlement details, discharge audits, the centre-call log,
-// and, seeded from data/platform.json, interfaces, dictionaries and the HIS-item to
-// insurance-item mapping. The codes are listed in src/Business/MIIrisServices.cs.
+// InsuBusiness.cs through 09010047), settlement details, discharge audits, the centre-call log;
+// seeded: interfaces and the HIS-item to insurance-item mapping (data/platform.json), and the
+// centre's dictionaries and directory (data/center_dicts.json, data/center_directory.json).
+// The codes are listed in src/Business/MIIrisServices.cs.
 using System.Globalization;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -38,9 +39,11 @@ namespace StubServers
             ["09010047"] = QuerySql,
             ["09010050"] = QueryDictionary,
             ["09010054"] = p => Named(P(p)["output"] as JObject ?? throw new Exception("缺少待转换的参保信息output"), "baseinfo", "insuinfo", "idetinfo"),
-            ["09010056"] = p => Named(P(p)["output"] as JObject ?? throw new Exception("缺少待转换的结算信息output"), "setlinfo", "setldetail"),
+            ["09010056"] = p => new JObject { ["output"] = Named(P(p)["output"] as JObject ?? throw new Exception("缺少待转换的结算信息output"), "setlinfo", "setldetail") },
             ["09010060"] = QueryMapping,
             ["09010061"] = SaveMapping,
+            ["09010062"] = p => Data(Rows("SELECT * FROM BS_MedInsuDirectory WHERE (Code LIKE $k OR Name LIKE $k) AND ($t='' OR HisType=$t) ORDER BY HisType, Code",
+                ("$k", "%" + S(P(p), "keyword") + "%"), ("$t", S(P(p), "HisType")))),
         };
 
         static readonly JsonSerializerSettings Plain = new JsonSerializerSettings { DateParseHandling = DateParseHandling.None };
@@ -77,6 +80,9 @@ CREATE TABLE IF NOT EXISTS BS_MedInsuSettlementDetail(ID INTEGER PRIMARY KEY AUT
   FundPayType TEXT, FundPayTypeName TEXT, InScopeAmount REAL, CrtPaybLmtAmt REAL, FundPayAmount REAL, SetlProcInfo TEXT, UpdateTime TEXT);
 CREATE TABLE IF NOT EXISTS BS_MedInsuCenterLog(ID INTEGER PRIMARY KEY AUTOINCREMENT, Hospital_Dr INTEGER, Interface_Dr INTEGER, InfNO TEXT, MsgID TEXT,
   InfCode TEXT, PersonNO TEXT, UpdateUserID TEXT, InParam TEXT, OutParam TEXT, InParamPlain TEXT, OutParamPlain TEXT, LogTime TEXT);
+CREATE TABLE IF NOT EXISTS BS_MedInsuDirectory(Code TEXT PRIMARY KEY, Name TEXT, HisType TEXT, HisTypeName TEXT, Specification TEXT,
+  UnitOfValuation TEXT, ChargeItemType TEXT, ChargeItemLevel TEXT, ChargeItemLevelName TEXT, SelfPercent REAL, CeilingPrice REAL, VersionNO TEXT,
+  ValidFlag TEXT DEFAULT '1');
 CREATE TABLE IF NOT EXISTS BS_Dictionary(Type TEXT, Code TEXT, Name TEXT, PRIMARY KEY(Type, Code));
 CREATE TABLE IF NOT EXISTS BS_HisInsuMapping(ID INTEGER PRIMARY KEY AUTOINCREMENT, Hospital_Dr INTEGER, Interface_Dr INTEGER, HisCode TEXT,
   HisName TEXT, InsuCode TEXT, InsuName TEXT, ValidFlag INTEGER, UpdateUserID TEXT, UpdateTime TEXT);");
@@ -105,15 +111,25 @@ CREATE TABLE IF NOT EXISTS BS_HisInsuMapping(ID INTEGER PRIMARY KEY AUTOINCREMEN
             });
         }
 
-        /// <summary>Interfaces, dictionaries and item mappings from data/platform.json (once per state file).</summary>
+        /// <summary>Interfaces and item mappings from data/platform.json, dictionaries and the insurance directory from the centre's (once per state file).</summary>
         static void Seed()
         {
             if (Store.Query("SELECT 1 FROM BS_Dictionary LIMIT 1").Count > 0) return;
             JObject seed = JsonConvert.DeserializeObject<JObject>(Store.ReadData("platform.json"), Plain);
             foreach (JObject i in seed["interfaces"]) Insert("BS_MedInsuInterface", i.Properties().ToDictionary(x => x.Name, x => ((JValue)x.Value).Value));
-            foreach (JProperty type in ((JObject)seed["dictionaries"]).Properties())
-                foreach (JProperty c in ((JObject)type.Value).Properties())
-                    Store.Exec("INSERT INTO BS_Dictionary VALUES($t, $c, $n)", ("$t", type.Name), ("$c", c.Name), ("$n", (string)c.Value));
+            // 字典与中心一致：1901字典（type -> [[value, label]…]）和病种目录（dise）
+            JObject dicts = JsonConvert.DeserializeObject<JObject>(Store.ReadData("center_dicts.json"), Plain);
+            dicts["dise"] = new JArray(JObject.Parse(Store.ReadData("center_directory.json"))["diseases"].Select(d => new JArray(d["dise_codg"], d["dise_name"])));
+            foreach (JProperty type in dicts.Properties().Where(t => t.Value is JArray))
+                foreach (JArray c in type.Value)
+                    Store.Exec("INSERT OR IGNORE INTO BS_Dictionary VALUES($t, $c, $n)", ("$t", type.Name), ("$c", (string)c[0]), ("$n", (string)c[1]));
+            var names = Store.Query("SELECT Type, Code, Name FROM BS_Dictionary").ToDictionary(r => r["Type"] + "|" + r["Code"], r => (string)r["Name"]);
+            foreach (JObject d in JObject.Parse(Store.ReadData("center_directory.json"))["items"])
+                Insert("BS_MedInsuDirectory", new() { ["Code"] = S(d, "hilist_code"), ["Name"] = S(d, "hilist_name"), ["HisType"] = S(d, "list_type"),
+                    ["HisTypeName"] = names.GetValueOrDefault("list_type|" + S(d, "list_type")), ["Specification"] = S(d, "spec"), ["UnitOfValuation"] = S(d, "unit"),
+                    ["ChargeItemType"] = S(d, "med_chrgitm_type"), ["ChargeItemLevel"] = S(d, "chrg_item_lv"),
+                    ["ChargeItemLevelName"] = names.GetValueOrDefault("chrg_item_lv|" + S(d, "chrg_item_lv")), ["SelfPercent"] = D(d, "selfpay_prop"),
+                    ["CeilingPrice"] = D(d, "pric_uplmt_amt"), ["VersionNO"] = S(d, "ver") });
             foreach (JArray m in seed["mappings"])
                 Insert("BS_HisInsuMapping", new() { ["Hospital_Dr"] = (long)m[0], ["Interface_Dr"] = (long)m[1], ["HisCode"] = (string)m[2],
                     ["HisName"] = (string)m[3], ["InsuCode"] = (string)m[4], ["InsuName"] = (string)m[5], ["ValidFlag"] = 1, ["UpdateTime"] = Now() });
