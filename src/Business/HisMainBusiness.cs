@@ -1745,7 +1745,7 @@ namespace DordaVik.Business
                         Inpar.Add("warns", preAndInProcessAnalysisForm.jaWarns);
                         joIpt.Add("data", Inpar);
 
-                        joRtn = invoker.invokeCenterService("3103", joIpt);//医保事前事中反馈服务--3103
+                        joRtn = invoker.invokeCenterService("3103", JsonHelper.setCenterInpar("3103", joIpt));//医保事前事中反馈服务--3103
                         if (JsonHelper.parseCenterRtnValue(joRtn, out outparam) != 0)
                         {
                             return -1;
@@ -1816,7 +1816,7 @@ namespace DordaVik.Business
                         Inpar.Add("warns", preAndInProcessAnalysisForm.jaWarns);
                         joIpt.Add("data", Inpar);
 
-                        joRtn = invoker.invokeCenterService("3103", joIpt);//医保事前事中反馈服务--3103
+                        joRtn = invoker.invokeCenterService("3103", JsonHelper.setCenterInpar("3103", joIpt));//医保事前事中反馈服务--3103
                         if (JsonHelper.parseCenterRtnValue(joRtn, out outparam) != 0)
                         {
                             return -1;
