@@ -395,5 +395,125 @@ namespace DordaVik.Business
             return invokeInsu(QUERY_DICTIONARY, "获取字典", jo, out outParam);
         }
         #endregion
+
+        #region 界面服务（基础数据对照、异常处理、对账、结算单、电子结算凭证）
+        public const string SAVE_DIRECTORY = "09010071";         // 导入下载的医保目录（{rows}）
+        public const string QUERY_HIS_ITEM = "09010072";         // HIS收费项目及其对照（{keyword}）
+        public const string QUERY_UNFINISHED = "09010073";       // 某日中心与平台未一致完成的登记、结算（{date}）
+        public const string SUM_SETTLEMENT = "09010074";         // 按清算机构的结算汇总（{begndate, enddate, insutype, clr_type}）
+        public const string QUERY_SETTLEMENT_LIST = "09010075";  // 结算记录（{Adm_Dr, MdtrtID} 或 {begndate, enddate}）
+        public const string QUERY_SETTLEMENT_ITEMS = "09010076"; // 结算单：结算信息及费用明细（{SettlementID}）
+        public const string QUERY_EC_SETTL_CERT = "09010077";    // 电子结算凭证（{begndate, enddate}）
+
+        /// <summary>
+        /// 界面查询的键：医院、接口、操作员
+        /// </summary>
+        JObject hospital()
+        {
+            JObject jo = new JObject();
+            jo.Add("HospitalDr", Global.inf.hospitalDr);
+            jo.Add("InterfaceDr", Global.inf.interfaceDr);
+            jo.Add("UserID", Global.user.ID);
+            return jo;
+        }
+
+        /// <summary>
+        /// 医保目录 {data:[MedInsuDirectory字段]}，hisType 为目录类别（空为全部）
+        /// </summary>
+        public int queryDirectory(string hisType, string keyword, out string outParam)
+        {
+            JObject jo = hospital();
+            jo.Add("HisType", hisType);
+            jo.Add("keyword", keyword);
+            return invokeInsu(QUERY_DIRECTORY, "查询医保目录", jo, out outParam);
+        }
+
+        /// <summary>
+        /// 导入下载的医保目录，jaRows 为 MedInsuDirectory 字段的行，同编码覆盖
+        /// </summary>
+        public int saveDirectory(JArray jaRows, out string outParam)
+        {
+            JObject jo = hospital();
+            jo.Add("rows", jaRows);
+            return invokeInsu(SAVE_DIRECTORY, "导入医保目录", jo, out outParam);
+        }
+
+        /// <summary>
+        /// HIS收费项目及其有效对照 {data:[{HisCode, HisName, Spec, Pric, InsuCode, InsuName}]}
+        /// </summary>
+        public int queryHisItem(string keyword, out string outParam)
+        {
+            JObject jo = hospital();
+            jo.Add("keyword", keyword);
+            return invokeInsu(QUERY_HIS_ITEM, "查询HIS收费项目", jo, out outParam);
+        }
+
+        /// <summary>
+        /// 保存HIS项目与医保目录的对照（convertHisFeeWithInsuCode 按此转换）
+        /// </summary>
+        public int saveMapping(string hisCode, string hisName, string insuCode, string insuName, out string outParam)
+        {
+            JObject jo = hospital();
+            jo.Add("HisCode", hisCode);
+            jo.Add("HisName", hisName);
+            jo.Add("InsuCode", insuCode);
+            jo.Add("InsuName", insuName);
+            return invokeInsu(SAVE_MAPPING, "保存医保对照", jo, out outParam);
+        }
+
+        /// <summary>
+        /// 某日（yyyy-MM-dd）中心与平台未一致完成的登记、结算 {data:[…]}
+        /// </summary>
+        public int queryUnfinished(string date, out string outParam)
+        {
+            JObject jo = hospital();
+            jo.Add("date", date);
+            return invokeInsu(QUERY_UNFINISHED, "查询异常业务", jo, out outParam);
+        }
+
+        /// <summary>
+        /// 时段内有效结算按清算机构的汇总 {data:[{setl_optins, fixmedins_setl_cnt, medfee_sumamt, fund_pay_sumamt, acct_pay, psn_cash_pay}]}
+        /// </summary>
+        public int sumSettlement(string begndate, string enddate, string insutype, string clrType, out string outParam)
+        {
+            JObject jo = hospital();
+            jo.Add("begndate", begndate);
+            jo.Add("enddate", enddate);
+            jo.Add("insutype", insutype);
+            jo.Add("clr_type", clrType);
+            return invokeInsu(SUM_SETTLEMENT, "结算汇总", jo, out outParam);
+        }
+
+        /// <summary>
+        /// 有效结算记录 {data:[…]}，joQuery 为 {Adm_Dr, MdtrtID} 或 {begndate, enddate}
+        /// </summary>
+        public int querySettlementList(JObject joQuery, out string outParam)
+        {
+            JObject jo = hospital();
+            jo.Merge(joQuery);
+            return invokeInsu(QUERY_SETTLEMENT_LIST, "查询结算记录", jo, out outParam);
+        }
+
+        /// <summary>
+        /// 结算单 {settlement:{…}, items:[费用明细]}
+        /// </summary>
+        public int querySettlementItems(string setlId, out string outParam)
+        {
+            JObject jo = hospital();
+            jo.Add("SettlementID", setlId);
+            return invokeInsu(QUERY_SETTLEMENT_ITEMS, "查询结算单", jo, out outParam);
+        }
+
+        /// <summary>
+        /// 时段内的电子结算凭证 {data:[EcSettlCertResultItem字段]}
+        /// </summary>
+        public int queryEcSettlCert(string begndate, string enddate, out string outParam)
+        {
+            JObject jo = hospital();
+            jo.Add("begndate", begndate);
+            jo.Add("enddate", enddate);
+            return invokeInsu(QUERY_EC_SETTL_CERT, "查询电子结算凭证", jo, out outParam);
+        }
+        #endregion
     }
 }

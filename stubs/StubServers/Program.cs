@@ -32,6 +32,8 @@ MobilePayCenter.Map(app); // /mp          mobile-pay centre
 OneCodePayServer.Map(app);// /onecodepay  one-code-pay service
 PresCirCenter.Map(app);   // /prescir     e-prescription centre
 CloudImageServer.Map(app);// /cloudimage  cloud-image service
+PlatformScreens.Map(app);  // /insu        platform services of the management screens
+CenterScreens.Map(app);    // /center      centre functions of the management screens
 
 app.MapGet("/", () => "StubServers");
 Console.WriteLine("StubServers listening on http://127.0.0.1:" + port);
