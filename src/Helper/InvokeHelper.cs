@@ -646,6 +646,7 @@ Global.writeLog("1");
 
                     //将响应消息的Body从StreamReader读取出来
                     resultString = streamReader.ReadToEnd();
+                    webResponse.Close();
                     resultOut = JObject.Parse(resultString);
                     return resultOut;
                 }

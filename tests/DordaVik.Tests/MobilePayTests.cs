@@ -1,0 +1,129 @@
+using System.IO;
+using DordaVik.Business;
+using DordaVik.Helper;
+using DordaVik.Variables;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace DordaVik.Tests
+{
+    /// <summary>
+    /// The services reached through CenterURL2 (stubs/StubServers/data/centerurl2.json): mobile pay through MobilePay,
+    /// one-code pay through OneCodePay, the e-prescription centre and the cloud-image service.
+    /// </summary>
+    [Collection("servers")]
+    public class MobilePayTests
+    {
+        readonly JObject cfg;
+        string msg;
+
+        public MobilePayTests()
+        {
+            cfg = JObject.Parse(File.ReadAllText(Path.Combine(ServerFixture.RepoRoot(), "stubs", "StubServers", "data", "centerurl2.json"))
+                .Replace("127.0.0.1:18780", "127.0.0.1:" + ServerFixture.Port));
+            Global.hisConfig.ip = Global.insuConfig.ip = ServerFixture.BaseUrl;
+            Global.hisConfig.url = "his";
+            Global.insuConfig.url = "insu";
+            Global.inf.hospitalDr = 1;
+            Global.inf.interfaceDr = 1;
+            Global.inf.hospitalNO = "H50010300001";
+            Global.inf.hospitalName = "渝中示范医院";
+            Global.inf.MobilePay = new BranchBusinessInfo { url = (string)cfg["mobilePayURL"], appid = (string)cfg["mobilePayAppId"],
+                secretKey = (string)cfg["mobilePaySecretKey"], privateKey = (string)cfg["mobilePayPrivateKey"], publicKey = (string)cfg["mobilePayPublicKey"] };
+            Global.inf.PresCir = new BranchBusinessInfo { url = (string)cfg["presCirURL"], appid = (string)cfg["presCirAppId"],
+                secretKey = (string)cfg["presCirSecretKey"], privateKey = (string)cfg["presCirPrivateKey"], publicKey = (string)cfg["presCirPublicKey"] };
+            Global.inf.oneCodePay = new OneCodePayInfo { url = (string)cfg["oneCodePay"]["url"], businessSystemNO = (string)cfg["oneCodePay"]["businessSystemNO"],
+                businessSystemKey = (string)cfg["oneCodePay"]["businessSystemKey"] };
+            Global.pat = new Patients();
+        }
+
+        static string Input(string businessType, string insuAdmObj) =>
+            "{\"businessType\":\"" + businessType + "\",\"params\":[{\"admID\":1001,\"recordID\":\"R1001\",\"billID\":\"B1001\"}],\"insuAdmObj\":" + insuAdmObj + "}";
+
+        string OrderState(string payOrdId)
+        {
+            Global.pat = new Patients();
+            MobilePay callback = new MobilePay("{\"businessType\":\"M6CallBack\",\"params\":[{\"payOrdId\":\"" + payOrdId + "\"}],\"insuAdmObj\":{\"payOrdId\":\"\"}}", out msg);
+            Assert.Equal(0, callback.MobilePayCallbackSettlement(out msg));
+            return (string)JObject.Parse(msg)["result"]["ordStas"];
+        }
+
+        [Fact]
+        public void MobilePayOrderIsPaidConfirmedAndRefunded()
+        {
+            MobilePay settle = new MobilePay(Input("M6", @"{""payAuthNo"":""AUTH-H6-1"",""psn_no"":""P0001"",""psn_name"":""张三"",""psn_cert_type"":""01"",
+                ""certno"":""110101198001011234"",""insutype"":""310"",""med_type"":""11"",""mdtrt_cert_type"":""01"",""insuplc_admdvs"":""500103""}"), out msg);
+            Assert.Equal("", msg);
+            Assert.True(settle.MobilePaySettlement(out msg) == 0, msg);
+            JObject order = (JObject)JObject.Parse(msg)["result"];
+            string payOrdId = (string)order["payOrdId"];
+            Assert.Equal("6", (string)order["ordStas"]);
+            Assert.Equal((decimal)order["feeSumamt"], (decimal)order["fundPay"] + (decimal)order["ownPayAmt"] + (decimal)order["psnAcctPay"]);
+
+            Global.pat = new Patients();
+            string saved = Input("M6Confirm", "{\"payOrdId\":\"" + payOrdId + "\",\"onlineYBFalg\":\"Y\"}");
+            MobilePay confirm = new MobilePay(saved, out msg);
+            Assert.True(confirm.MobilePayConfirmSettlement(out msg) == 0, msg);
+            Assert.Equal((decimal)order["fundPay"], (decimal)JObject.Parse(msg)["result"]["setlinfo"]["fund_pay_sumamt"]);
+
+            Global.pat = new Patients();
+            MobilePay cancel = new MobilePay(saved, out msg);
+            Assert.True(cancel.MobilePayCancelSettlement(out msg) == 0, msg);
+            Assert.Equal("7", OrderState(payOrdId));
+
+            Global.pat = new Patients();
+            Assert.Equal(-1, new MobilePay(saved, out msg).MobilePayCancelSettlement(out msg));
+        }
+
+        [Fact]
+        public void OneCodePayCertificateOnlyForASignedUsableVoucher()
+        {
+            Global.pat = new Patients { ecToken = "ECT0001", isOneCodePayEnabled = true, recordID = "OCP-H6-1" };
+            OneCodePay ocp = new OneCodePay();
+            Assert.True(ocp.GetCertAndSendToHis(12.5m, out msg) == 0, msg);
+            JObject payInfo = (JObject)JObject.Parse(msg)["result"]["payInfo"];
+            Assert.Equal("WECHAT", (string)payInfo["paywCode"]);
+            Assert.NotEqual("", (string)payInfo["authcode"]);
+
+            Global.pat.ecToken = "ECT0002";
+            Assert.Equal(-1, ocp.GetCertAndSendToHis(12.5m, out msg));
+            Assert.Contains("已签约不可用", msg);
+        }
+
+        [Fact]
+        public void PrescriptionIsCheckedSignedAndUploaded()
+        {
+            InvokeHelper invoker = new InvokeHelper();
+            JObject rx = JObject.Parse(@"{""hospRxno"":""RX-H6-1"",""mdtrtinfo"":{""fixmedinsCode"":""H50010300001"",""psnNo"":""P0001"",""patnName"":""张三""},
+                ""rxdrugdetail"":[{""medListCodg"":""XJ01CAA040A001010100001"",""drugGenname"":""阿莫西林胶囊"",""drugCnt"":2,""drugSumamt"":25.0}]}");
+            JObject rtn = invoker.invokeCenterServicePresCir("7101", JsonHelper.setCenterInparPresCirNew(rx));
+            Assert.True(JsonHelper.parseCenterRtnValuePresCir(rtn, out msg) == 0, msg);
+            Assert.NotEqual("", (string)rtn["encData"]);
+
+            rtn = invoker.invokeCenterServicePresCir("7101", JsonHelper.setCenterInparPresCirNew(rx));
+            Assert.Equal(-1, JsonHelper.parseCenterRtnValuePresCir(rtn, out msg));
+            Assert.Contains("已上传且未撤销", msg);
+
+            Global.inf.PresCir.secretKey = "WRONG";
+            rtn = invoker.invokeCenterServicePresCir("7105", JsonHelper.setCenterInparPresCirNew(new JObject { ["hospRxno"] = "RX-H6-1", ["fixmedinsCode"] = "H50010300001" }));
+            Assert.Equal(-1, JsonHelper.parseCenterRtnValuePresCir(rtn, out msg));
+            Assert.Contains("签名校验失败", msg);
+        }
+
+        [Fact]
+        public void CloudImageRecordIsStoredOnlyWithTheKey()
+        {
+            CloudImageService service = new CloudImageService();
+            service.SetCollectServerUrl((string)cfg["cloudImage"]["collectserverurl"]);
+            service.SetFixmedinsCode(Global.inf.hospitalNO);
+            service.SetAPIKey((string)cfg["cloudImage"]["apikey"]);
+            JObject jo = service.Execute("11101", new JObject { ["rcd_num"] = 2, ["patn_id"] = "HP0001" });
+            Assert.Equal(0, (int)jo["errorCode"]);
+            Assert.Equal(2, (int)jo["result"]["rcd_num"]);
+
+            service.SetAPIKey("WRONG");
+            jo = service.Execute("11101", new JObject { ["rcd_num"] = 1 });
+            Assert.Equal(-1, (int)jo["errorCode"]);
+        }
+    }
+}
