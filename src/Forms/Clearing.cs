@@ -60,9 +60,9 @@ namespace DordaVik.Forms
         ComboBox newCombo(Point location, string type)
         {
             ComboBox cbx = new ComboBox { Location = location, Size = new Size(140, 24), DropDownStyle = ComboBoxStyle.DropDownList, DisplayMember = "Name", ValueMember = "Code" };
+            this.Controls.Add(cbx);
             string outParam;
             if (mIS.getDictionary(type, out outParam) == 0) cbx.DataSource = FormData.ToTable((JArray)JObject.Parse(outParam)["data"]);
-            this.Controls.Add(cbx);
             return cbx;
         }
 

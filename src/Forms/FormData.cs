@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Data;
 using System.Drawing;
 using System.Linq;
@@ -47,9 +48,31 @@ namespace DordaVik.Forms
                 SelectionMode = DataGridViewSelectionMode.FullRowSelect,
                 Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right
             };
+            dgv.DataBindingComplete += (s, e) =>
+            {
+                string text;
+                foreach (DataGridViewColumn c in dgv.Columns)
+                    if (Headers.TryGetValue(c.DataPropertyName, out text)) c.HeaderText = text;
+            };
             parent.Controls.Add(dgv);
             return dgv;
         }
+
+        /// <summary>
+        /// 平台、HIS字段的中文列名
+        /// </summary>
+        static readonly Dictionary<string, string> Headers = new Dictionary<string, string>
+        {
+            { "admID", "就诊ID" }, { "psn_no", "人员编号" }, { "Business", "业务" }, { "State", "状态" }, { "PatName", "姓名" }, { "PersonNO", "人员编号" }, { "Adm_Dr", "就诊ID" }, { "AdmType", "登记类别" },
+            { "MdtrtID", "医保就诊ID" }, { "SettlementID", "结算ID" }, { "Amount", "金额" }, { "insuplc_admdvs", "参保地" }, { "CenterValid", "中心有效" },
+            { "PlatformValid", "平台有效" }, { "CancelInfNO", "冲正交易" }, { "CancelID", "撤销结算ID" }, { "LogTime", "交易时间" },
+            { "InsuranceType", "险种" }, { "MedicalType", "医疗类别" }, { "SettlementTime", "结算时间" }, { "Sumamt", "医疗费总额" },
+            { "FundPaySumamt", "基金支付" }, { "AccountPay", "个人账户支付" }, { "CashPay", "现金支付" },
+            { "HisCode", "HIS项目编码" }, { "HisName", "HIS项目名称" }, { "Spec", "规格" }, { "Pric", "单价" }, { "InsuCode", "医保编码" }, { "InsuName", "医保名称" },
+            { "feedetl_sn", "明细流水号" }, { "medins_list_codg", "HIS项目编码" }, { "medins_list_name", "HIS项目名称" }, { "med_list_codg", "医保编码" },
+            { "med_list_name", "医保名称" }, { "spec", "规格" }, { "cnt", "数量" }, { "pric", "单价" }, { "det_item_fee_sumamt", "金额" }, { "validFlag", "有效标志" },
+            { "fee_ocur_time", "费用发生时间" }, { "bilg_dept_name", "开单科室" }, { "bilg_dr_name", "开单医生" }, { "drord_no", "处方号" }
+        };
 
         /// <summary>
         /// 表格当前选中行的字段值，未选中时为null

@@ -99,9 +99,9 @@ namespace DordaVik.Forms
             lines.Add("姓名：" + s["PatName"] + "    人员编号：" + s["PersonNO"] + "    险种：" + s["InsuranceType"] + "    医疗类别：" + s["MedicalType"]);
             lines.Add("就诊ID：" + s["MdtrtID"] + "    结算ID：" + s["SettlementID"] + "    结算时间：" + s["SettlementTime"]);
             lines.Add("");
-            lines.Add(string.Format("{0,-24}{1,-16}{2,8}{3,10}{4,10}", "医保编码", "项目名称", "数量", "单价", "金额"));
+            lines.Add("医保编码\t项目名称\t数量\t单价\t金额");
             foreach (JToken f in jo["items"])
-                lines.Add(string.Format("{0,-24}{1,-16}{2,8}{3,10}{4,10}", f["InsuCode"], f["InsuName"], f["Cnt"], f["Pric"], f["Sumamt"]));
+                lines.Add(f["InsuCode"] + "\t" + f["InsuName"] + "\t" + f["Cnt"] + "\t" + f["Pric"] + "\t" + f["Sumamt"]);
             lines.Add("");
             lines.Add("医疗费总额：" + s["Sumamt"] + "    全自费：" + s["FullOwnPayAmount"] + "    超限价：" + s["OverLimitAmount"] + "    先行自付：" + s["PreSelfPayAmount"]);
             lines.Add("基金支付：" + s["FundPaySumamt"] + "    统筹支付：" + s["HifpPay"] + "    个人账户支付：" + s["AccountPay"] + "    现金支付：" + s["CashPay"]);
@@ -116,7 +116,11 @@ namespace DordaVik.Forms
                 float y = e.MarginBounds.Top;
                 while (printIndex < printLines.Count && y + font.Height <= e.MarginBounds.Bottom)
                 {
-                    e.Graphics.DrawString(printLines[printIndex++], font, Brushes.Black, e.MarginBounds.Left, y);
+                    // 明细行按制表符分列
+                    string[] cells = printLines[printIndex++].Split('\t');
+                    float[] x = { 0, 0.35f, 0.65f, 0.75f, 0.87f };
+                    for (int i = 0; i < cells.Length; i++)
+                        e.Graphics.DrawString(cells[i], font, Brushes.Black, e.MarginBounds.Left + e.MarginBounds.Width * (cells.Length == 1 ? 0 : x[i]), y);
                     y += font.Height + 4;
                 }
             }
