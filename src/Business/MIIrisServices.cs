@@ -515,5 +515,26 @@ namespace DordaVik.Business
             return invokeInsu(QUERY_EC_SETTL_CERT, "查询电子结算凭证", jo, out outParam);
         }
         #endregion
+
+        #region 自助机出院费用核查界面
+        public const string QUERY_FEE = "09010078";              // 本次就诊已上传的费用明细
+        public const string QUERY_DISCHARGE_AUDIT = "09010079";  // 本次就诊的费用核查信息
+
+        /// <summary>
+        /// 本次就诊已上传的费用明细 {data:[…]}
+        /// </summary>
+        public int queryFee(out string outParam)
+        {
+            return invokeInsu(QUERY_FEE, "查询费用明细", keys(), out outParam);
+        }
+
+        /// <summary>
+        /// 本次就诊的费用核查信息（入院、出院登记节点）{data:[…]}
+        /// </summary>
+        public int queryDischargeAudit(out string outParam)
+        {
+            return invokeInsu(QUERY_DISCHARGE_AUDIT, "查询费用核查信息", keys(), out outParam);
+        }
+        #endregion
     }
 }
