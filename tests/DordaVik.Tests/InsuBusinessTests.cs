@@ -12,16 +12,6 @@ namespace DordaVik.Tests
     [Collection("servers")]
     public class InsuBusinessTests
     {
-        static string Input(string businessType, JObject param, JObject insuAdmObj = null)
-        {
-            JObject jo = JObject.Parse(File.ReadAllText(Path.Combine(ServerFixture.RepoRoot(), "examples", "HisHost", "init.json"))
-                .Replace("http://127.0.0.1:18780", ServerFixture.BaseUrl));
-            jo["businessType"] = businessType;
-            jo["params"] = new JArray(param);
-            if (insuAdmObj != null) jo["insuAdmObj"] = insuAdmObj;
-            return jo.ToString();
-        }
-
         [Fact]
         public void InitSignsInOnceAtTheCentre()
         {
@@ -31,8 +21,6 @@ namespace DordaVik.Tests
             Global.user.ID = "";
             Global.businessType = "";
             InsuBusiness insu = new InsuBusiness();
-            // xunit runs a shadow copy of DordaVik.dll; the INSUConfigure.ini the fixture points at its port is beside the tests
-            Global.curEvt.path = AppDomain.CurrentDomain.BaseDirectory;
 
             JObject first = JObject.Parse(insu.Init(input));
             Assert.Equal("0", (string)first["errorCode"]);
@@ -79,19 +67,18 @@ namespace DordaVik.Tests
         public void KioskRegistersCancelsAndSettlesAnInpatient()
         {
             InsuBusiness insu = new InsuBusiness();
-            Global.curEvt.path = AppDomain.CurrentDomain.BaseDirectory;
             DialogHelper.Reset();
             JObject adm = new JObject { ["admID"] = 2001, ["cardType"] = "03", ["recordID"] = "R2001", ["billID"] = "B2001" };
 
             DialogHelper.Answer<ChooseCard>(null);
-            Assert.Equal("登记成功", (string)JObject.Parse(insu.SelfServiceMachine(Input("IPInReg", adm)))["errorMessage"]);
+            Assert.Equal("登记成功", (string)JObject.Parse(insu.SelfServiceMachine(Jobs.Input("IPInReg", adm)))["errorMessage"]);
             JObject cancel = new JObject { ["admID"] = 2001, ["psn_no"] = "P0001", ["mdtrt_id"] = Global.pat.mdtrtID };
-            Assert.Equal("取消医保登记成功", (string)JObject.Parse(insu.SelfServiceMachine(Input("IPInRegCancel", cancel)))["errorMessage"]);
+            Assert.Equal("取消医保登记成功", (string)JObject.Parse(insu.SelfServiceMachine(Jobs.Input("IPInRegCancel", cancel)))["errorMessage"]);
 
             DialogHelper.Answer<ChooseCard>(null);
-            Assert.Equal("登记成功", (string)JObject.Parse(insu.SelfServiceMachine(Input("IPInReg", adm)))["errorMessage"]);
+            Assert.Equal("登记成功", (string)JObject.Parse(insu.SelfServiceMachine(Jobs.Input("IPInReg", adm)))["errorMessage"]);
             DialogHelper.Answer<ChooseCard>(null);
-            JObject settl = JObject.Parse(insu.SelfServiceMachine(Input("IPSettl", adm,
+            JObject settl = JObject.Parse(insu.SelfServiceMachine(Jobs.Input("IPSettl", adm,
                 new JObject { ["psn_no"] = "P0001", ["mdtrt_id"] = Global.pat.mdtrtID, ["psn_name"] = "张三", ["disDateTime"] = "2024-05-12 10:00:00" })));
             Assert.Equal(0, (int)settl["errorCode"]);
             string setlId = (string)settl.SelectToken("result.output.setlinfo.setl_id");
@@ -100,7 +87,7 @@ namespace DordaVik.Tests
 
             int fees = 0;
             DialogHelper.Answer<DischargeAudit>(f => fees = f.dgvFee.Rows.Count);
-            Assert.Equal(0, (int)JObject.Parse(insu.SelfServiceMachine(Input("DischargeAudit", adm)))["errorCode"]);
+            Assert.Equal(0, (int)JObject.Parse(insu.SelfServiceMachine(Jobs.Input("DischargeAudit", adm)))["errorCode"]);
             Assert.True(fees > 0);
         }
     }
