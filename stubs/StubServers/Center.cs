@@ -766,14 +766,16 @@ CREATE TABLE IF NOT EXISTS center_file (file_qury_no TEXT PRIMARY KEY, filename 
             };
         }
 
-        // 3103 反馈：data.warns[] {warn_rslt_id, dspo_way, dspo_way_rea}
+        // 3103 反馈：data.warns[] {warn_rslt_id, dspo_way, dspo_way_rea}；已反馈的违规结果不再接受反馈
         private static JObject AnalysisFeedback(JObject msg, JObject input)
         {
             JArray warns = Data(input)["warns"] as JArray ?? throw Fail("缺少反馈信息warns");
             foreach (JObject w in warns)
             {
                 string jrId = Req(w, "warn_rslt_id", "违规结果ID");
-                if (Store.Query("SELECT 1 FROM center_warn WHERE jr_id = $j", ("$j", jrId)).Count == 0) throw Fail("违规结果ID不存在：" + jrId);
+                var warn = Store.Query("SELECT dspo_way FROM center_warn WHERE jr_id = $j", ("$j", jrId));
+                if (warn.Count == 0) throw Fail("违规结果ID不存在：" + jrId);
+                if (warn[0]["dspo_way"] != null) throw Fail("违规结果已反馈：" + jrId);
                 Store.Exec("UPDATE center_warn SET dspo_way = $w, dspo_way_rea = $r, dspo_time = $t WHERE jr_id = $j",
                     ("$w", Req(w, "dspo_way", "处理方式")), ("$r", S(w["dspo_way_rea"])), ("$t", Now()), ("$j", jrId));
             }
