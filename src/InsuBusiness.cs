@@ -73,7 +73,7 @@ namespace DordaVik
                 // characters long, even ones that are not M6 variants.
                 if (businessType.Substring(0, 2) == "M6")
                 {
-                    string onlineYBFalg = JsonHelper.getDestValue(joInsuAdmObj, "onlineYBFalg");
+                    string onlineYBFalg = JsonHelper.getDestValue(joInParam, "insuAdmObj.onlineYBFalg");
                     if (string.IsNullOrEmpty(onlineYBFalg)) onlineYBFalg = "N";
                     // Environment.CurrentDirectory is process-wide. After one M6-family call with
                     // onlineYBFalg "Y", every later relative path in this process resolves against

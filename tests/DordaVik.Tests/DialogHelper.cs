@@ -11,7 +11,8 @@ namespace DordaVik.Tests
     /// its ShowDialog loop) the helper fills it on the form's own thread and presses OK (the
     /// AcceptButton) or Cancel (the CancelButton). If the form refuses OK (stays open, e.g. after
     /// a message box), it is cancelled so ShowDialog returns. Message boxes are closed and their
-    /// text kept in Messages. Each answer is used once.
+    /// text kept in Messages; MessageAnswer, when set, answers the next one instead (e.g. Yes).
+    /// Each answer is used once.
     /// </summary>
     public static class DialogHelper
     {
@@ -21,6 +22,9 @@ namespace DordaVik.Tests
 
         /// <summary>Texts of the message boxes closed so far.</summary>
         public static readonly List<string> Messages = new List<string>();
+
+        /// <summary>The button the next message box is answered with (None: it is just closed).</summary>
+        public static DialogResult MessageAnswer;
 
         public static void Answer<T>(Action<T> fill, DialogResult result = DialogResult.OK) where T : Form
         {
@@ -34,7 +38,7 @@ namespace DordaVik.Tests
         /// <summary>Drops unused answers and the kept messages.</summary>
         public static void Reset()
         {
-            lock (answers) { answers.Clear(); handled.Clear(); Messages.Clear(); }
+            lock (answers) { answers.Clear(); handled.Clear(); Messages.Clear(); MessageAnswer = DialogResult.None; }
         }
 
         private static void Poll()
@@ -55,8 +59,9 @@ namespace DordaVik.Tests
                 if (a == null)
                 {
                     var field = f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-                    lock (answers) Messages.Add((field?.GetValue(f) as string) ?? f.Text);
-                    f.BeginInvoke(new Action(f.Close));
+                    DialogResult r;
+                    lock (answers) { Messages.Add((field?.GetValue(f) as string) ?? f.Text); r = MessageAnswer; MessageAnswer = DialogResult.None; }
+                    f.BeginInvoke(new Action(() => { if (r != DialogResult.None) f.DialogResult = r; f.Close(); }));
                     continue;
                 }
                 f.BeginInvoke(new Action(() =>
