@@ -138,6 +138,8 @@ namespace DordaVik.Tests
         [Fact]
         public void MobilePayIsPaidConfirmedQueriedAndRefunded()
         {
+            JObject bad = JObject.Parse(insu.Settlement(Jobs.Input("M6", adm, new JObject { ["psn_no"] = "P0001" })));
+            Assert.Contains("缺少payAuthNo", (string)bad["errorMessage"]);
             JObject m6 = JObject.Parse(insu.Settlement(Jobs.Input("M6", adm, new JObject
             {
                 ["payAuthNo"] = "AUTH-J3-1", ["psn_no"] = "P0001", ["psn_name"] = "张三", ["psn_cert_type"] = "01", ["certno"] = "110101198001011234",
