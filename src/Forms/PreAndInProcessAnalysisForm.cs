@@ -16,6 +16,7 @@ namespace DordaVik.Forms
         public JArray jaWarns = new JArray();
         public DataGridView dgvWarns;
         private DataTable dtWarns;
+        private DataTable dtWay;
         private Button btnOK;
         private Button btnCancel;
 
@@ -48,7 +49,7 @@ namespace DordaVik.Forms
                 Location = new Point(12, 34), Size = new Size(836, 296), AutoGenerateColumns = false, RowHeadersVisible = false,
                 AllowUserToAddRows = false, AllowUserToDeleteRows = false, EditMode = DataGridViewEditMode.EditOnEnter
             };
-            DataTable dtWay = new DataTable();
+            dtWay = new DataTable();
             dtWay.Columns.Add("Code");
             dtWay.Columns.Add("Name");
             dtWay.Rows.Add("1", "继续执行");
@@ -83,6 +84,8 @@ namespace DordaVik.Forms
             foreach (DataRow dr in dtWarns.Rows)
             {
                 string way = dr["dspo_way"].ToString(), rea = dr["dspo_way_rea"].ToString().Trim();
+                // Mono 的下拉单元格提交的是显示名称，换回处理方式代码
+                foreach (DataRow w in dtWay.Select("Name = '" + way + "'")) way = w["Code"].ToString();
                 if (way == "" || (way == "1" && rea == ""))
                 {
                     MessageBox.Show("请为违规提示“" + dr["rule_name"] + "”" + (way == "" ? "选择处理方式" : "填写处理原因") + "！");
