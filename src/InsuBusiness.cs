@@ -315,10 +315,10 @@ namespace DordaVik
                         {
                             return inParam;
                         }
-                        JObject readCardInfo = JObject.Parse(patInfo);                                                    //  老接口需要的身份信息
-                        // The 2201 result is not inspected here. OutpatientReg reports errors as a
-                        // JSON object, not as a code.
-                        OutpatientReg(readCardInfo, patInfo); //(new 门诊登记接口)
+                        JObject readCardInfo = JObject.Parse(outParam);                                                    //  登记界面输出（data节点为2201入参）
+                        // OutpatientReg reports errors as a JSON object (with errorCode), not as a code.
+                        JObject joM2 = OutpatientReg(readCardInfo, patInfo); //(new 门诊登记接口)
+                        errRtn = joM2["errorCode"] != null ? joM2.ToString() : JsonHelper.setIrisReturnValue(0, "门诊登记成功", joM2).ToString();
 
                         break;
                     case "M2C":

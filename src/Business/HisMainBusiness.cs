@@ -975,6 +975,7 @@ namespace DordaVik.Business
                 {
                     case "M2":
                     case "M2C":
+                        pat.adm_Dr = int.Parse(JsonHelper.getDestValue(joInparam, "params[0].admID"));                 //登记id
                         break;
                     case "Z0":
                         break;
