@@ -97,7 +97,8 @@ namespace DordaVik.Forms
             List<string> lines = new List<string>();
             lines.Add(Global.inf.hospitalName + " 医疗保障结算单");
             lines.Add("姓名：" + s["PatName"] + "    人员编号：" + s["PersonNO"] + "    险种：" + s["InsuranceType"] + "    医疗类别：" + s["MedicalType"]);
-            lines.Add("就诊ID：" + s["MdtrtID"] + "    结算ID：" + s["SettlementID"] + "    结算时间：" + s["SettlementTime"]);
+            lines.Add("就诊ID：" + s["MdtrtID"] + "    结算ID：" + s["SettlementID"]);
+            lines.Add("结算时间：" + s["SettlementTime"]);
             lines.Add("");
             lines.Add("医保编码\t项目名称\t数量\t单价\t金额");
             foreach (JToken f in jo["items"])

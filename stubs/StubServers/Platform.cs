@@ -472,7 +472,7 @@ CREATE TABLE IF NOT EXISTS BS_HisInsuMapping(ID INTEGER PRIMARY KEY AUTOINCREMEN
             Store.Exec("UPDATE BS_MedInsuSettlementDetail SET ValidFlag=0 WHERE Hospital_Dr=$h AND SettlementID=$s", ("$h", v["Hospital_Dr"]), ("$s", v["SettlementID"]));
             Store.Exec("UPDATE BS_MedInsuRegisterInfo SET RegState=1 WHERE Hospital_Dr=$h AND MdtrtID=$m AND ValidFlag=1", ("$h", v["Hospital_Dr"]), ("$m", v["MdtrtID"]));
             v.Remove("ID");
-            foreach (var (col, _) in Amounts) v[col] = -Convert.ToDouble(v[col] ?? 0.0);
+            foreach (var (col, _) in Amounts) if (col != "Balance") v[col] = -Convert.ToDouble(v[col] ?? 0.0);   // 余额不是发生额，不取反
             v["BillType"] = -1;
             v["ValidFlag"] = 0;
             v["CancelSettlementID"] = S(p, "CancelSettlementID");
