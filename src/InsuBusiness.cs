@@ -1263,9 +1263,8 @@ namespace DordaVik
                         }
                         Global.pat.SettID_YBJSB = JsonHelper.getDestValue(joBK1, "result.data[0].SettlementID");                  // 从mi服务中获取SettlementID
 
-                        // A mismatch only sets errRtn and does not return. The flow carries on
-                        // using the platform's settlement ID, and any later result overwrites this
-                        // message.
+                        // A mismatch does not stop the reversal: it carries on with the platform's
+                        // settlement ID, and this message comes back in the result of the success answer.
                         if (Global.pat.settlID != Global.pat.SettID_YBJSB)       // 两处获取的SettlementID不一致时，提示可能存在HIS单边账
                         {
                             errRtn = JsonHelper.setExceptionJson(-1, "Settlement 交易", "通过09010059服务获取到的SettlementID<" + Global.pat.settlID + ">与DLL通过SQL语句" + joQuery1 + ",获取到的SettlementID<" + Global.pat.SettID_YBJSB + ">不同,可能存在HIS单边账,请联系医保开发人员处理该笔结算记录！").ToString();
@@ -1331,7 +1330,7 @@ namespace DordaVik
                             errRtn = JsonHelper.setExceptionJson(-1, "中心跟医保平台结算取消成功， 取消HIS结算信息失败！", outParam).ToString();
                             return errRtn;
                         }
-                        errRtn = JsonHelper.setIrisReturnValue(0, "取消结算成功", null).ToString();
+                        errRtn = JsonHelper.setIrisReturnValue(0, "取消结算成功", errRtn == "" ? null : JObject.Parse(errRtn)).ToString();
                         return errRtn;
 
 

@@ -129,6 +129,7 @@ namespace DordaVik.Tests
                 // HIS sends another settlement id: the platform's record decides what is reversed
                 JObject rev = Job(insu.Settlement, "Z5C", null, AdmObj("ST-HIS-OTHER"));
                 Assert.Equal("取消结算成功", (string)rev["errorMessage"]);
+                Assert.Contains("可能存在HIS单边账", (string)rev.SelectToken("result.errorMessage"));
                 Assert.Equal(balc, Balance());
                 JArray rows = PlatformSettlements();
                 Assert.Equal(new[] { "1:0", "-1:0" }, rows.Select(r => r["BillType"] + ":" + r["ValidFlag"]));
