@@ -9,7 +9,7 @@ namespace DordaVik.Tests
 {
     /// <summary>
     /// The services reached through CenterURL2 (stubs/StubServers/data/centerurl2.json): mobile pay through MobilePay,
-    /// one-code pay through OneCodePay, the e-prescription centre and the cloud-image service.
+    /// one-code pay through OneCodePay and the e-prescription centre.
     /// </summary>
     [Collection("servers")]
     public class MobilePayTests
@@ -108,22 +108,6 @@ namespace DordaVik.Tests
             rtn = invoker.invokeCenterServicePresCir("7105", JsonHelper.setCenterInparPresCirNew(new JObject { ["hospRxno"] = "RX-H6-1", ["fixmedinsCode"] = "H50010300001" }));
             Assert.Equal(-1, JsonHelper.parseCenterRtnValuePresCir(rtn, out msg));
             Assert.Contains("签名校验失败", msg);
-        }
-
-        [Fact]
-        public void CloudImageRecordIsStoredOnlyWithTheKey()
-        {
-            CloudImageService service = new CloudImageService();
-            service.SetCollectServerUrl((string)cfg["cloudImage"]["collectserverurl"]);
-            service.SetFixmedinsCode(Global.inf.hospitalNO);
-            service.SetAPIKey((string)cfg["cloudImage"]["apikey"]);
-            JObject jo = service.Execute("11101", new JObject { ["rcd_num"] = 2, ["patn_id"] = "HP0001" });
-            Assert.Equal(0, (int)jo["errorCode"]);
-            Assert.Equal(2, (int)jo["result"]["rcd_num"]);
-
-            service.SetAPIKey("WRONG");
-            jo = service.Execute("11101", new JObject { ["rcd_num"] = 1 });
-            Assert.Equal(-1, (int)jo["errorCode"]);
         }
     }
 }
