@@ -1,3 +1,5 @@
+// Part of the stub servers (stubs/StubServers, replacements for the services around the library):
+// the one SQLite file that holds their state.
 using Microsoft.Data.Sqlite;
 
 namespace StubServers
