@@ -1596,6 +1596,7 @@ namespace DordaVik
                     case "ElectronicSettlementCertificate":                          // 电子结算凭证
                         Forms.ElectronicSettlementCertificates.EcSettlCertMainForm escmForm = new Forms.ElectronicSettlementCertificates.EcSettlCertMainForm();
                         escmForm.ShowDialog();
+                        escmForm.Dispose();
                         break;
 
                     case "CloudImageUpload":

@@ -945,6 +945,7 @@ namespace DordaVik.Business
                 HandleException b = new HandleException();
                 b.WindowState = FormWindowState.Maximized;
                 b.ShowDialog();
+                b.Dispose();
             }
             catch (Exception ex)
             {
@@ -964,6 +965,7 @@ namespace DordaVik.Business
                 Clearing c = new Clearing();
                 c.WindowState = FormWindowState.Maximized;
                 c.ShowDialog();
+                c.Dispose();
             }
             catch (Exception ex)
             {
@@ -1020,6 +1022,7 @@ namespace DordaVik.Business
                 CenterQuery b = new CenterQuery();
                 b.WindowState = FormWindowState.Maximized;
                 b.ShowDialog();
+                b.Dispose();
             }
             catch (Exception ex)
             {
