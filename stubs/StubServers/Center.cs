@@ -36,7 +36,7 @@ namespace StubServers
         private static readonly string[] MoneyFields =
         {
             "medfee_sumamt", "fulamt_ownpay_amt", "overlmt_selfpay", "preselfpay_amt", "inscp_scp_amt", "act_pay_dedc",
-            "hifp_pay", "pool_prop_selfpay", "cvlserv_pay", "hifes_pay", "hifmi_pay", "hifob_pay", "maf_pay", "oth_pay",
+            "hifp_pay", "cvlserv_pay", "hifes_pay", "hifmi_pay", "hifob_pay", "maf_pay", "oth_pay",
             "fund_pay_sumamt", "psn_part_amt", "acct_pay", "psn_cash_pay", "hosp_part_amt", "acct_mulaid_pay",
             "crt_payb_lmt_amt", "fund_payamt",
         };
@@ -503,7 +503,7 @@ CREATE TABLE IF NOT EXISTS center_file (file_qury_no TEXT PRIMARY KEY, filename 
             {
                 ["feedetl_sn"] = sn, ["det_item_fee_sumamt"] = amt, ["cnt"] = cnt, ["pric"] = pric, ["pric_uplmt_amt"] = uplmt,
                 ["selfpay_prop"] = prop, ["fulamt_ownpay_amt"] = fulamt, ["overlmt_amt"] = overlmt, ["preselfpay_amt"] = preself,
-                ["inscp_scp_amt"] = amt - fulamt - overlmt - preself, ["chrg_item_lv"] = lv, ["med_chrgitm_type"] = item["med_chrgitm_type"],
+                ["inscp_scp_amt"] = amt - fulamt - overlmt - preself, ["chrgitm_lv"] = lv, ["med_chrgitm_type"] = item["med_chrgitm_type"],
                 ["bas_medn_flag"] = "0", ["hi_nego_drug_flag"] = "0", ["chld_medc_flag"] = "0", ["list_sp_item_flag"] = "0",
                 ["lmt_used_flag"] = "0", ["drt_reim_flag"] = "0", ["memo"] = "",
             };
@@ -554,7 +554,7 @@ CREATE TABLE IF NOT EXISTS center_file (file_qury_no TEXT PRIMARY KEY, filename 
             setlinfo["inscp_scp_amt"] = inscp;
             setlinfo["act_pay_dedc"] = dedc;
             setlinfo["hifp_pay"] = hifp;
-            setlinfo["pool_prop_selfpay"] = inscp - dedc - hifp;
+            setlinfo["pool_prop_selfpay"] = D(rule["ratio"]);     // 统筹支付比例（比例，非金额）
             foreach (string f in new[] { "cvlserv_pay", "hifes_pay", "hifmi_pay", "hifob_pay", "maf_pay", "oth_pay" }) setlinfo[f] = 0m;
             setlinfo["fund_pay_sumamt"] = hifp;
             setlinfo["psn_part_amt"] = part;

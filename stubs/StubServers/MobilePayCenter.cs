@@ -1,11 +1,12 @@
 // Replacement for the mobile-pay centre (医保移动支付) that src/Helper/InvokeHelper.invokeMPService
 // reaches at MobilePay.url + /org/local/api/hos/…:
-//   6201 uldFeeInfo       fee upload: prices the order (in-scope part, fund ratio by insutype, account or
-//                         cash for the rest), answers payOrdId and payToken, order state 1
-//   6202 pay_order        pays the order of payOrdId/payToken/payAuthNo: settlement and visit ids, state 6
+//   6201 uldFeeInfo       fee upload: prices the order (in-scope part, fund ratio by insutype, account up to
+//                         the person's balance at the centre, cash for the rest), answers payOrdId and payToken, order state 1
+//   6202 pay_order        pays the order of payOrdId/payToken/payAuthNo: settlement and visit ids, the account
+//                         part debited from the centre's balance (center_insu, as 2207), state 6
 //   6301 query_order_info the stored order; extData.setlinfo/setldetail (2207 shape) once paid
 //   6203 refund_Order     refund of a paid order: refdType ALL (whole order, state 7) or HI (fund and
-//                         account only, state 8); amounts must equal the order's
+//                         account only, state 8); amounts must equal the order's; the account part is given back
 //   6401 revoke_order     revoke of an unpaid order (state 12)
 // Request {appId, encType, signType, timestamp, version, encData, signData}: decrypted and its
 // signature checked with the hospital's public key (GmCrypto, data/keys.json "mobilePay"). Answer
@@ -26,7 +27,7 @@ namespace StubServers
             Store.Exec(@"CREATE TABLE IF NOT EXISTS mp_order (pay_ord_id TEXT PRIMARY KEY, pay_token TEXT, pay_auth_no TEXT, org_codg TEXT,
   med_org_ord TEXT, psn_no TEXT, psn_name TEXT, certno TEXT, insutype TEXT, med_type TEXT, insu_code TEXT, acct_used_flag TEXT,
   ord_stas TEXT, fee_sumamt REAL, fulamt_ownpay REAL, preselfpay REAL, inscp REAL, pool_prop REAL, fund_pay REAL, acct_pay REAL,
-  cash_pay REAL, mdtrt_id TEXT, setl_id TEXT, hi_chrg_time TEXT, refd_sn TEXT, refd_type TEXT, refd_time TEXT, input TEXT, created TEXT)");
+  cash_pay REAL, mdtrt_id TEXT, setl_id TEXT, hi_chrg_time TEXT, refd_sn TEXT, refd_type TEXT, refd_time TEXT, input TEXT, created TEXT, balc REAL)");
             var handlers = new Dictionary<string, Func<JObject, JObject>>
             {
                 ["uldFeeInfo"] = Upload, ["pay_order"] = Pay, ["query_order_info"] = Query,
@@ -89,6 +90,17 @@ namespace StubServers
             return rows[0];
         }
 
+        /// <summary>人员该险种在医保中心的个人账户余额（center_insu，与2207/2208同表）。</summary>
+        static decimal Balance(string psnNo, string insutype)
+        {
+            var rows = Store.Query("SELECT balc FROM center_insu WHERE psn_no=$p AND insutype=$t", ("$p", psnNo), ("$t", insutype));
+            return rows.Count == 0 ? 0m : M(rows[0]["balc"]);
+        }
+
+        /// <summary>个人账户扣减（退款时取负归还），与2207/2208相同。</summary>
+        static void Debit(string psnNo, string insutype, decimal amt) =>
+            Store.Exec("UPDATE center_insu SET balc = round(balc - $a, 2) WHERE psn_no=$p AND insutype=$t", ("$a", amt), ("$p", psnNo), ("$t", insutype));
+
         static void SetState(string payOrdId, string state, params (string, object)[] more)
         {
             var args = more.Append(("$o", payOrdId)).Append(("$s", state)).ToArray();
@@ -115,7 +127,7 @@ namespace StubServers
             string insutype = S(input, "insutype");
             decimal prop = insutype == "310" ? 0.70m : insutype == "390" ? 0.50m : 0.60m;
             decimal inscp = sum - fulamt - preself, fund = Math.Round(inscp * prop, 2), part = sum - fund;
-            decimal acct = S(input, "acctUsedFlag") == "1" ? part : 0m;
+            decimal acct = S(input, "acctUsedFlag") == "1" ? Math.Min(Balance(S(input, "psnNo"), insutype), part) : 0m;
             int n = Store.Query("SELECT pay_ord_id FROM mp_order").Count + 1;
             string payOrdId = "ORD" + DateTime.Now.ToString("yyyyMMddHHmmss") + n.ToString("D6"), payToken = Guid.NewGuid().ToString("N").ToUpper();
             Store.Exec(@"INSERT INTO mp_order (pay_ord_id, pay_token, pay_auth_no, org_codg, med_org_ord, psn_no, psn_name, certno, insutype, med_type,
@@ -136,7 +148,10 @@ namespace StubServers
             if (Required(input, "payAuthNo") != (string)o["pay_auth_no"]) throw new Refusal("payAuthNo与订单授权不符");
             if ((string)o["ord_stas"] != "1") throw new Refusal("订单状态为" + o["ord_stas"] + "，不能支付");
             string id = ((string)o["pay_ord_id"]).Substring(3);
-            SetState((string)o["pay_ord_id"], "6", ("$mdtrt_id", "MPM" + id), ("$setl_id", "MPS" + id), ("$hi_chrg_time", Now()));
+            decimal acct = M(o["acct_pay"]), balc = Balance((string)o["psn_no"], (string)o["insutype"]);
+            if (acct > balc) throw new Refusal("个人账户余额" + balc + "不足支付" + acct);
+            Debit((string)o["psn_no"], (string)o["insutype"], acct);
+            SetState((string)o["pay_ord_id"], "6", ("$mdtrt_id", "MPM" + id), ("$setl_id", "MPS" + id), ("$hi_chrg_time", Now()), ("$balc", balc - acct));
             return Answer(Order(input));
         }
 
@@ -156,7 +171,9 @@ namespace StubServers
             if (Amt(input, "fundRefdAmt") != fund || Amt(input, "psnAcctRefdAmt") != acct || Amt(input, "cashRefdAmt") != cash
                 || Amt(input, "totlRefdAmt") != fund + acct + cash)
                 throw new Refusal("退款金额与订单不符：应退统筹" + fund + "、个人账户" + acct + "、现金" + cash);
-            SetState((string)o["pay_ord_id"], type == "ALL" ? "7" : "8", ("$refd_sn", sn), ("$refd_type", type), ("$refd_time", Now()));
+            Debit((string)o["psn_no"], (string)o["insutype"], -acct);
+            SetState((string)o["pay_ord_id"], type == "ALL" ? "7" : "8", ("$refd_sn", sn), ("$refd_type", type), ("$refd_time", Now()),
+                ("$balc", Balance((string)o["psn_no"], (string)o["insutype"])));
             JObject a = Answer(Order(input));
             a["appRefdSn"] = sn;
             a["trdSn"] = "RFD" + ((string)o["pay_ord_id"]).Substring(3);
@@ -200,7 +217,7 @@ namespace StubServers
                     ["fulamt_ownpay_amt"] = M(o["fulamt_ownpay"]), ["overlmt_selfpay"] = 0m, ["preselfpay_amt"] = M(o["preselfpay"]),
                     ["inscp_scp_amt"] = inscp, ["act_pay_dedc"] = 0m, ["hifp_pay"] = fund, ["pool_prop_selfpay"] = M(o["pool_prop"]),
                     ["fund_pay_sumamt"] = fund, ["psn_part_amt"] = acct + cash, ["acct_pay"] = acct, ["psn_cash_pay"] = cash,
-                    ["hosp_part_amt"] = 0m, ["balc"] = 0m, ["acct_mulaid_pay"] = 0m, ["medins_setl_id"] = (string)o["med_org_ord"],
+                    ["hosp_part_amt"] = 0m, ["balc"] = M(o["balc"]), ["acct_mulaid_pay"] = 0m, ["medins_setl_id"] = (string)o["med_org_ord"],
                     ["clr_optins"] = (string)o["insu_code"], ["clr_way"] = "1", ["clr_type"] = "11",
                 },
                 ["setldetail"] = new JArray(new JObject

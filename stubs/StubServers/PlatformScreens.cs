@@ -54,7 +54,8 @@ namespace StubServers
         /// <summary>
         /// Registrations and settlements of one day that the centre and the platform do not hold alike: from the platform's log of
         /// successful centre calls, those done at the centre but missing on the platform, and those reversed at the centre but still
-        /// valid on the platform. Each row says which side still holds it (CenterValid, PlatformValid) and how the centre reverses it.
+        /// valid on the platform. Each row says which side still holds it (CenterValid, PlatformValid) and how the centre reverses it;
+        /// a row the platform does not hold takes the admission from ipt_otp_no / chrg_bchno and the name from the centre's records.
         /// </summary>
         static JObject Unfinished(JArray ps)
         {
@@ -85,9 +86,9 @@ namespace StubServers
                 {
                     ["Business"] = (l.no is "2201" or "2207" ? "门诊" : "住院") + (setl ? "结算" : "登记"),
                     ["State"] = centerValid ? "中心已" + (setl ? "结算" : "登记") + "，医保平台无有效记录" : "中心已撤销，医保平台仍有效",
-                    ["PatName"] = platform.Count > 0 ? platform[0]["PatName"]?.ToString() : S(l.outp, "output.setlinfo.psn_name"),
+                    ["PatName"] = platform.Count > 0 ? platform[0]["PatName"]?.ToString() : CentreName(S(d, "psn_no")),
                     ["PersonNO"] = S(d, "psn_no"),
-                    ["Adm_Dr"] = int.TryParse(adm, out int a) ? a : 0,
+                    ["Adm_Dr"] = int.TryParse(adm.Split('-')[0], out int a) ? a : 0,     // 异地患者的 ipt_otp_no 为“就诊ID-时分”
                     ["AdmType"] = l.no is "2201" or "2207" ? 3 : 1,
                     ["MdtrtID"] = mdtrt,
                     ["SettlementID"] = setlID,
@@ -101,6 +102,13 @@ namespace StubServers
                 });
             }
             return Data(rows);
+        }
+
+        /// <summary>The person's name in the centre's records (center_person, Center.cs).</summary>
+        static string CentreName(string psnNo)
+        {
+            var rows = Store.Query("SELECT info FROM center_person WHERE psn_no=$p", ("$p", psnNo));
+            return rows.Count > 0 ? S(JObject.Parse((string)rows[0]["info"]), "psn_name") : "";
         }
 
         /// <summary>Totals of the valid settlements of a period, insurance type and clearing type, per clearing agency (3201 input names).</summary>
