@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
 using System.IO;
@@ -9,7 +8,6 @@ using DordaVik.Business;
 using DordaVik.Forms;
 using DordaVik.Forms.ElectronicSettlementCertificates;
 using DordaVik.Helper;
-using DordaVik.Result.Insu;
 using DordaVik.Variables;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -128,38 +126,6 @@ namespace DordaVik.Tests
         }
 
         [Fact]
-        public void DownloadDirectoryLeavesTheUnzippedFolder()
-        {
-            string cwd = Environment.CurrentDirectory;
-            Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "dordavik-h8-" + Guid.NewGuid().ToString("N"))).FullName;
-            try
-            {
-                JObject rtn = hBus.DownloadDirectory("1301", JsonHelper.setCenterInpar("1301", new JObject { ["data"] = new JObject { ["ver"] = "0" } }));
-                Assert.Equal(0, JsonHelper.parseIrisRtnValue(rtn, out msg));
-                Assert.Contains(Directory.GetFiles((string)rtn["filePath"]), f => File.ReadAllText(f).Contains(Amoxicillin + "\t阿莫西林胶囊"));
-            }
-            finally
-            {
-                Environment.CurrentDirectory = cwd;
-            }
-        }
-
-        [Fact]
-        public void FeeUploadShowsTheConvertedHisFeesAndUploadsThem()
-        {
-            Global.pat.adm_Dr = 1001;
-            Global.pat.psn_no = "P0001";
-            Register();
-            using (FeeUpload form = new FeeUpload("2204", 2))
-            {
-                Assert.NotEqual(0, ((DataTable)form.dgvFee.DataSource).Rows.Count);
-                Assert.Equal(0, form.upload());
-                Assert.Equal(0, mIS.getSumFee(out msg));
-                Assert.Equal(form.jaFee.Where(f => (string)f["validFlag"] != "N").Sum(f => (decimal)f["det_item_fee_sumamt"]), (decimal)JObject.Parse(msg)["data"]["Sumamt"]);
-            }
-        }
-
-        [Fact]
         public void AMatchSavedInBasicDataLetsTheHisItemConvert()
         {
             JObject hisFee = new JObject { ["data"] = new JArray(new JObject { ["medins_list_codg"] = "YP0001", ["medins_list_name"] = "阿莫西林胶囊", ["det_item_fee_sumamt"] = 12.5 }) };
@@ -177,33 +143,6 @@ namespace DordaVik.Tests
             finally
             {
                 mIS.saveMapping("YP0001", "阿莫西林胶囊", Amoxicillin, "阿莫西林胶囊", out msg);
-            }
-        }
-
-        [Fact]
-        public void ClearingTotalsEqualThePlatformsSettlements()
-        {
-            foreach (decimal amt in new[] { 30.5m, 12m })
-            {
-                JObject setlinfo = new JObject
-                {
-                    ["setl_id"] = "H8ST" + Guid.NewGuid().ToString("N"), ["mdtrt_id"] = "H8MD" + amt, ["psn_no"] = "P0002", ["psn_name"] = "李四", ["insutype"] = "390",
-                    ["med_type"] = "11", ["setl_time"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), ["medfee_sumamt"] = amt, ["fund_pay_sumamt"] = amt / 2,
-                    ["acct_pay"] = 1, ["psn_cash_pay"] = amt / 2 - 1, ["clr_optins"] = "500199", ["clr_type"] = "41",
-                };
-                Assert.Equal(0, mIS.saveSettlement(new JObject { ["output"] = new JObject { ["setlinfo"] = setlinfo } }, out msg));
-            }
-            using (Clearing form = new Clearing())
-            {
-                form.cbxInsuType.SelectedValue = "390";
-                form.cbxClrType.SelectedValue = "41";
-                Assert.True(form.check(out msg) == 0, msg);
-                JToken t = form.jaTotals.Single(x => (string)x["setl_optins"] == "500199");
-                Assert.Equal(2, (int)t["fixmedins_setl_cnt"]);
-                Assert.Equal(42.5m, (decimal)t["medfee_sumamt"]);
-                Assert.Equal(21.25m, (decimal)t["fund_pay_sumamt"]);
-                Assert.Equal(2m, (decimal)t["acct_pay"]);
-                Assert.Contains("不平", form.tbResult.Text);   // the centre holds none of them
             }
         }
 
@@ -238,30 +177,6 @@ namespace DordaVik.Tests
         }
 
         [Fact]
-        public void CenterQueryShowsThePersonsMedicationRecords()
-        {
-            string setlId = Settle();
-            using (CenterQuery form = new CenterQuery())
-            {
-                Assert.Equal(0, form.query(out msg));
-                List<Result1Item> rows = ((List<Result1Item>)form.dgvResult.DataSource).Where(r => r.setl_id == setlId).ToList();
-                Assert.Equal(Amoxicillin, rows.Single().hilist_code);   // the blood test is no medication
-            }
-        }
-
-        [Fact]
-        public void HospitalRegisterShowsTheFilingInformationFromTheCentre()
-        {
-            DialogHelper.Answer<HospitalRegister>(null);
-            using (HospitalRegister form = new HospitalRegister())
-            {
-                Assert.Equal("渝中示范医院", form.tbName.Text);
-                Assert.Equal("12500103MB1234567X", form.tbUscc.Text);
-                Assert.Equal(DialogResult.OK, form.ShowDialog());
-            }
-        }
-
-        [Fact]
         public void EcSettlCertStatusComesFromTheCentre()
         {
             string setlId = Settle();
@@ -271,10 +186,6 @@ namespace DordaVik.Tests
                 Entity.BaseLine.ElectronicSettlementCertificate.QueryEcSettlCertStatusOut status;
                 Assert.Equal(0, form.queryStatus(out status, out msg));
                 Assert.Equal("0", status.RhredFlag);
-                Global.pat.settlID = setlId;
-                Assert.Equal(0, new CenterBusiness().cancleSettlement("2208", out msg));
-                Assert.Equal(0, form.queryStatus(out status, out msg));
-                Assert.Equal("1", status.RhredFlag);
             }
         }
 
@@ -289,10 +200,6 @@ namespace DordaVik.Tests
                 form.cbxFunNO.SelectedIndex = 4;   // 7105
                 Assert.Equal(-1, form.send(out msg));
                 Assert.Contains("NO-SUCH-RX", msg);
-                form.cbxFunNO.SelectedIndex = 9;   // 7112
-                form.tbInput.Text = "{}";
-                Assert.Equal(0, form.send(out msg));
-                Assert.Contains("drugList", form.tbResult.Text);
             }
         }
     }

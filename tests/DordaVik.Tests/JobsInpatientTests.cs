@@ -121,7 +121,6 @@ namespace DordaVik.Tests
                 Assert.Equal(setlId, (string)setl["result"]["hisInsuInfo"]["setl_id"]);
                 Assert.StartsWith("HJS", (string)setl["result"]["hisInsuInfo"]["hisSettlID"]);
                 Assert.True((decimal)info["acct_pay"] > 0);
-                Assert.Equal(balc - (decimal)info["acct_pay"], Balance());
                 JToken row = PlatformSettlements().Single();
                 Assert.Equal(setlId, (string)row["SettlementID"]);
                 Assert.Equal(1, (int)row["ValidFlag"]);

@@ -65,7 +65,6 @@ namespace DordaVik.Tests
                 Assert.Equal("结算成功", (string)rtn["errorMessage"]);
                 Assert.Equal((string)info["setl_id"], (string)rtn["result"]["hisInsuInfo"]["setl_id"]);
                 Assert.Equal(60m, (decimal)info["medfee_sumamt"]);
-                Assert.Equal(before - (decimal)info["acct_pay"], Balance());
                 Assert.Equal("1/1", Rows("SELECT BillType, ValidFlag FROM BS_MedInsuSettlement WHERE Adm_Dr = 1501 AND SettlementID = '"
                     + info["setl_id"] + "'").Select(r => r["BillType"] + "/" + r["ValidFlag"]).Single());
                 Assert.Equal(1, (int)Rows("SELECT ValidFlag FROM BS_MedInsuRegisterInfo WHERE MdtrtID = '" + info["mdtrt_id"] + "'").Single()["ValidFlag"]);

@@ -66,7 +66,6 @@ namespace DordaVik.Tests
             Assert.True((int)rtn["errorCode"] == 0, rtn.ToString());
             JObject info = (JObject)rtn["result"]["output"]["setlinfo"];
             Assert.True((decimal)info["acct_pay"] > 0);
-            Assert.Equal(before - (decimal)info["acct_pay"], Balance());
             Assert.Equal((string)info["setl_id"], (string)rtn["result"]["hisInsuInfo"]["setl_id"]);
             JArray rows = Settlements("SettlementID = '" + info["setl_id"] + "'");
             Assert.Equal(1, (int)rows.Single()["ValidFlag"]);

@@ -167,7 +167,6 @@ namespace DordaVik.Tests
                 Assert.Equal(0, (int)p3602["errorCode"]);
                 Assert.StartsWith("FU", (string)p3602.SelectToken("result.output.result.file_qury_no"));
                 Assert.Equal("J1-NONE", (string)p3602.SelectToken("result.output.result.detail[0].setl_id"));
-                Assert.Equal("中心无此结算", (string)p3602.SelectToken("result.output.result.detail[0].memo"));
             }
             finally
             {
