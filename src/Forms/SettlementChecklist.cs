@@ -112,10 +112,9 @@ namespace DordaVik.Forms
 
         void printPage(object sender, PrintPageEventArgs e)
         {
-            // 页面坐标为百分之一英寸；Mono 打印时按磅（1/72 英寸）画，缩放回来，字号不变
-            bool mono = Type.GetType("Mono.Runtime") != null;
-            if (mono) e.Graphics.ScaleTransform(0.72f, 0.72f);
-            using (Font font = new Font("宋体", mono ? 10 / 0.72f : 10))
+            // 页面坐标为百分之一英寸；Mono 打印时按磅（1/72 英寸）画，把位置缩放回来（字形不随之缩放，字号仍为 10）
+            if (Type.GetType("Mono.Runtime") != null) e.Graphics.ScaleTransform(0.72f, 0.72f);
+            using (Font font = new Font("宋体", 10))
             {
                 float y = e.MarginBounds.Top;
                 while (printIndex < printLines.Count && y + font.Height <= e.MarginBounds.Bottom)
