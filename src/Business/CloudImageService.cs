@@ -23,27 +23,37 @@ namespace DordaVik.Business
             { "11101", Tuple.Create("collect", "/collect/elecmedrcd") }, // 患者基本信息上传
             { "11102", Tuple.Create("collect", "/collect/elecmedrcd") }, // 患者费用明细信息上传
             { "11103", Tuple.Create("collect", "/collect/elecmedrcd") }, // 患者费用结算信息上传
-            { "11201", Tuple.Create("collect", "/collect/elecmedrcd") }, // 住院病案首页上传
-            { "11202", Tuple.Create("collect", "/collect/elecmedrcd") }, // 住院病历记录上传
-            { "11301", Tuple.Create("collect", "/collect/elecmedrcd") }, // 门急诊诊疗记录上传
-            { "11302", Tuple.Create("collect", "/collect/elecmedrcd") }, // 急诊留观手术及抢救信息上传
-            { "11401", Tuple.Create("collect", "/collect/elecmedrcd") }, // 医嘱明细记录上传
-            { "11402", Tuple.Create("collect", "/collect/elecmedrcd") }, // 输血信息上传
-            { "11403", Tuple.Create("collect", "/collect/elecmedrcd") }, // 护理操作生命体征测量记录上传
-            { "11104", Tuple.Create("collect", "/collect/elecmedrcd") }, // 患者基本信息删除
-            { "11901", Tuple.Create("collect", "/collect/elecmedrcd") }, // 就诊业务数据删除
+            { "11104", Tuple.Create("collect", "/collect/elecmedrcd") }, // 住院病案首页上传
+            { "11105", Tuple.Create("collect", "/collect/elecmedrcd") }, // 住院病历记录上传
+            { "11106", Tuple.Create("collect", "/collect/elecmedrcd") }, // 门急诊诊疗记录上传
+            { "11107", Tuple.Create("collect", "/collect/elecmedrcd") }, // 急诊留观手术及抢救信息上传
+            { "11108", Tuple.Create("collect", "/collect/elecmedrcd") }, // 医嘱明细记录上传
+            { "11109", Tuple.Create("collect", "/collect/elecmedrcd") }, // 输血信息上传
+            { "11110", Tuple.Create("collect", "/collect/elecmedrcd") }, // 护理操作生命体征测量记录上传
+            { "11201", Tuple.Create("collect", "/collect/elecmedrcd") }, // 患者基本信息删除
+            { "11202", Tuple.Create("collect", "/collect/elecmedrcd") }, // 就诊业务数据删除
+            // 数据采集系统 - 机构登记信息 (collect)
+            { "11301", Tuple.Create("collect", "/collect/elecmedrcd") }, // 新生儿信息上传登记
+            { "11302", Tuple.Create("collect", "/collect/elecmedrcd") }, // 死亡证明信息登记
+            { "11401", Tuple.Create("collect", "/collect/elecmedrcd") }, // 透析记录上传登记
+            { "11402", Tuple.Create("collect", "/collect/elecmedrcd") }, // 新冠疫苗接种信息上传登记
+            { "11501", Tuple.Create("collect", "/collect/elecmedrcd") }, // 慢性病高危人群筛查走访服务记录上传登记
+            { "11502", Tuple.Create("collect", "/collect/elecmedrcd") }, // 健康体检登记
             // 医疗机构前置 - 检验检查 (medpre)
             { "12101", Tuple.Create("medpre", "/api/uploadInspection") }, // 临床检验报告上传
             { "12102", Tuple.Create("medpre", "/api/uploadStudy") }, // 临床检查报告上传
             { "12103", Tuple.Create("medpre", "/api/uploadPath") }, // 病理检查报告上传
             { "12104", Tuple.Create("medpre", "/api/uploadBacterial") }, // 细菌培养报告上传
-            { "12109", Tuple.Create("medpre", "/api/deleteReport") }, // 检验检查报告删除
+            { "12105", Tuple.Create("medpre", "/api/deleteReport") }, // 检验检查报告删除
             // 医疗机构前置 - 结算信息 (medpre)
             { "12201", Tuple.Create("medpre", "/api/uploadSettle") }, // 检查报告结算信息上传
-            { "12209", Tuple.Create("medpre", "/api/deleteSettle") }, // 检查报告结算信息删除
+            { "12202", Tuple.Create("medpre", "/api/deleteSettle") }, // 检查报告结算信息删除
             // 医疗机构前置 - 预约信息 (medpre)
             { "12301", Tuple.Create("medpre", "/api/uploadAppoin") }, // 预约挂号信息上传
-            { "12309", Tuple.Create("medpre", "/api/deleteAppoin") }, // 预约挂号信息删除
+            { "12302", Tuple.Create("medpre", "/api/deleteAppoin") }, // 预约挂号信息删除
+            // 医疗机构前置 - 影像调阅 (medpre)
+            { "12401", Tuple.Create("medpre", "/api/queryImageIndex") }, // 影像索引查询
+            { "12402", Tuple.Create("medpre", "/api/viewImage") }, // 影像浏览
         };
 
         /// <summary>
@@ -53,14 +63,17 @@ namespace DordaVik.Business
         private static readonly Dictionary<string, string> InfNoNameMapping = new Dictionary<string, string>
         {
             { "11101", "患者基本信息上传" }, { "11102", "患者费用明细信息上传" }, { "11103", "患者费用结算信息上传" },
-            { "11201", "住院病案首页上传" }, { "11202", "住院病历记录上传" },
-            { "11301", "门急诊诊疗记录上传" }, { "11302", "急诊留观手术及抢救信息上传" },
-            { "11401", "医嘱明细记录上传" }, { "11402", "输血信息上传" }, { "11403", "护理操作生命体征测量记录上传" },
-            { "11104", "患者基本信息删除" }, { "11901", "就诊业务数据删除" },
+            { "11104", "住院病案首页上传" }, { "11105", "住院病历记录上传" },
+            { "11106", "门急诊诊疗记录上传" }, { "11107", "急诊留观手术及抢救信息上传" },
+            { "11108", "医嘱明细记录上传" }, { "11109", "输血信息上传" }, { "11110", "护理操作生命体征测量记录上传" },
+            { "11201", "患者基本信息删除" }, { "11202", "就诊业务数据删除" },
+            { "11301", "新生儿信息上传登记" }, { "11302", "死亡证明信息登记" }, { "11401", "透析记录上传登记" },
+            { "11402", "新冠疫苗接种信息上传登记" }, { "11501", "慢性病高危人群筛查走访服务记录上传登记" }, { "11502", "健康体检登记" },
             { "12101", "临床检验报告上传" }, { "12102", "临床检查报告上传" }, { "12103", "病理检查报告上传" },
-            { "12104", "细菌培养报告上传" }, { "12109", "检验检查报告删除" },
-            { "12201", "检查报告结算信息上传" }, { "12209", "检查报告结算信息删除" },
-            { "12301", "预约挂号信息上传" }, { "12309", "预约挂号信息删除" }
+            { "12104", "细菌培养报告上传" }, { "12105", "检验检查报告删除" },
+            { "12201", "检查报告结算信息上传" }, { "12202", "检查报告结算信息删除" },
+            { "12301", "预约挂号信息上传" }, { "12302", "预约挂号信息删除" },
+            { "12401", "影像索引查询" }, { "12402", "影像浏览" }
         };
 
         private const string INF_VER = "V1.0";
@@ -175,10 +188,14 @@ namespace DordaVik.Business
             return request;
         }
 
+        // One generator for every call: a new time-seeded Random in quick succession repeats its
+        // numbers, and the service refuses a repeated msgid.
+        private static readonly Random random = new Random();
+
         private string GenerateMsgId()
         {
-            var random = new Random();
-            int randomNum = random.Next(10000, 99999);
+            int randomNum;
+            lock (random) randomNum = random.Next(10000, 99999);
             return $"{FixmedinsCode}{DateTime.Now:yyyyMMddHHmmss}{randomNum}";
         }
 

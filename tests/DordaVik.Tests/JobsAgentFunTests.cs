@@ -199,6 +199,9 @@ namespace DordaVik.Tests
             Assert.True(0 == (int)first["errorCode"], first.ToString());
             JObject second = JObject.Parse(insu.AgentFun(input.ToString()));
             Assert.Equal((long)first.SelectToken("result.result.sum_rcd_num") + 2, (long)second.SelectToken("result.result.sum_rcd_num"));
+            input["funNO"] = "12401";
+            JObject query = JObject.Parse(insu.AgentFun(input.ToString()));
+            Assert.True(0 == (int)query["errorCode"], query.ToString());
         }
     }
 }
