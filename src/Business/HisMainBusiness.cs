@@ -1588,7 +1588,7 @@ namespace DordaVik.Business
         {
             IniFile myini = new IniFile(Global.curEvt.path + "\\INSUConfigure.ini");
             Global.curEvt.ext.isOpenAnalysis = myini.ReadValue("PreAndInProcessAnalysis", "isOpenAnalysis") == "1" ? true : false;
-            Global.pat.preAndInPro.OPRegTrigScen = myini.ReadValue("PreAndInProcessAnalysis", "OPRegrigTrigScen");
+            Global.pat.preAndInPro.OPRegTrigScen = myini.ReadValue("PreAndInProcessAnalysis", "OPRegTrigScen");
             Global.pat.preAndInPro.OPChargeRegistrationTrigScen = myini.ReadValue("PreAndInProcessAnalysis", "OPChargeRegistrationTrigScen");
             Global.pat.preAndInPro.OPPreSetTrigScen = myini.ReadValue("PreAndInProcessAnalysis", "OPPreSetTrigScen");
             Global.pat.preAndInPro.OPSetTrigScen = myini.ReadValue("PreAndInProcessAnalysis", "OPSetTrigScen");

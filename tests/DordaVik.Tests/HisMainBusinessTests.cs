@@ -126,6 +126,25 @@ namespace DordaVik.Tests
         }
 
         [Fact]
+        public void TheOutpatientRegistrationSceneIsReadFromItsKey()
+        {
+            string path = Global.curEvt.path, dir = Path.Combine(Path.GetTempPath(), "dv-ini-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "INSUConfigure.ini"), "[PreAndInProcessAnalysis]\nisOpenAnalysis=1\nOPRegTrigScen=1\n");
+            try
+            {
+                Global.curEvt.path = dir;
+                hBus.getPreAndInProcessConfingure();
+                Assert.True(hBus.ShouldExecutePreAndInProcess("OPRegTrigScen"));
+            }
+            finally
+            {
+                Global.curEvt.path = path;
+                Global.curEvt.ext.isOpenAnalysis = false;
+            }
+        }
+
+        [Fact]
         public void AMatchSavedInBasicDataLetsTheHisItemConvert()
         {
             JObject hisFee = new JObject { ["data"] = new JArray(new JObject { ["medins_list_codg"] = "YP0001", ["medins_list_name"] = "阿莫西林胶囊", ["det_item_fee_sumamt"] = 12.5 }) };
