@@ -768,6 +768,11 @@ namespace DordaVik
                         // OutpatientReg builds its own 2201 request from settleJo.
                         regJo = JObject.Parse(JsonHelper.setCenterInpar("2201", regJo));
                         JObject joRegResult = OutpatientReg(settleJo, patInfo);        // joRegResult为门诊登记返回结果
+                        if (joRegResult["errorCode"] != null)                           // 登记失败时返回错误信息
+                        {
+                            errRtn = joRegResult.ToString();
+                            return errRtn;
+                        }
 
 
 

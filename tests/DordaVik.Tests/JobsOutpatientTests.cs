@@ -79,6 +79,24 @@ namespace DordaVik.Tests
         }
 
         [Fact]
+        public void SettlementStopsWithTheCentresReasonWhenItRefusesTheRegistration()
+        {
+            Assert.True((int)M5(false)["errorCode"] == 0);
+            JObject setl = (JObject)Settlements("BillType = 1 AND ValidFlag = 1").Single();
+            try
+            {
+                // admission 1301 is still registered at the centre, so 2201 is refused and nothing goes on from there
+                JObject rtn = M5(false);
+                Assert.Equal(-1, (int)rtn["errorCode"]);
+                Assert.Contains("已存在有效的挂号信息", (string)rtn["errorMessage"]);
+            }
+            finally
+            {
+                M5C(setl);
+            }
+        }
+
+        [Fact]
         public void OneCodePayAndTheForcedCancellationWhenTheCentreIsDown()
         {
             JObject rtn = M5(true);
