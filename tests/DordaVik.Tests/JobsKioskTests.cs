@@ -1,6 +1,9 @@
 using System.IO;
 using System.Linq;
+using System.Data;
 using DordaVik.Business;
+using DordaVik.Business.Core;
+using DordaVik.Business.Core.SelfServiceMachine.Process.OutPat;
 using DordaVik.Forms;
 using DordaVik.Helper;
 using DordaVik.Variables;
@@ -78,6 +81,36 @@ namespace DordaVik.Tests
                         new JObject { ["psn_no"] = "P0001", ["mdtrt_id"] = info["mdtrt_id"], ["setl_id"] = info["setl_id"], ["insuplc_admdvs"] = info["clr_optins"] })))["errorCode"]);
             }
             Assert.Equal(before, Balance());
+        }
+
+        /// <summary>Outpatient admission 1501 of P0001, no visit type yet.</summary>
+        static void Patient() => Global.pat = new Patients { adm_Dr = 1501, admType = 1, psn_no = "P0001", name = "张三", insuType = "310", insuplc_admdvs = "500103" };
+
+        [Fact]
+        public void WithAnalysisOnThe3101And3102StepsPassTheirInputOn()
+        {
+            Patient();
+            Global.pat.preAndInPro.OPRegTrigScen = "1";
+            Global.pat.preAndInPro.OPPreSetTrigScen = "7";
+            Global.curEvt.ext.isOpenAnalysis = true;
+            JObject input = new JObject { ["data"] = new JObject { ["psn_no"] = "P0001" }, ["settlement"] = new JObject { ["med_type"] = "11" } };
+            try
+            {
+                foreach (AbstractProcess step in new AbstractProcess[] { new PreWarning(), new InProcessHandler() })
+                {
+                    // 有违规提示时收款员选继续执行并填原因
+                    DialogHelper.Answer<PreAndInProcessAnalysisForm>(f =>
+                    {
+                        foreach (DataRow r in ((DataTable)f.dgvWarns.DataSource).Rows) { r["dspo_way"] = "1"; r["dspo_way_rea"] = "病情需要"; }
+                    });
+                    Assert.True(step.Process(input).code == 0, step.outParam);
+                    Assert.Equal(input.ToString(), step.outParam);
+                }
+            }
+            finally
+            {
+                Global.curEvt.ext.isOpenAnalysis = false;
+            }
         }
 
         [Fact]

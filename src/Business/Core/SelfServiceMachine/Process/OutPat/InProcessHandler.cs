@@ -11,7 +11,7 @@ namespace DordaVik.Business.Core.SelfServiceMachine.Process.OutPat
     {
         public override CallResult Process(JObject input)
         {
-            // Analysis runs only when it is enabled for the current event; otherwise the input is
+            // Analysis runs only when it is enabled for the current event; either way the input is
             // passed through unchanged.
             if (Global.curEvt.ext.isOpenAnalysis)
             {
@@ -43,12 +43,12 @@ namespace DordaVik.Business.Core.SelfServiceMachine.Process.OutPat
                         return Exception(-1, "", outParam);
                     }
                 }
+                outParam = input.ToString();
             }
             else
             {
                 outParam = input.ToString();
             }
-            // On the analysis path outParam still holds the HIS input JSON, not the 3102 response.
             return Success();
         }
     }

@@ -13,8 +13,7 @@ namespace DordaVik.Business.Core.SelfServiceMachine.Process.OutPat
     {
         public override CallResult Process(JObject input)
         {
-            // When analysis is turned off, the input is passed through unchanged. When it is on,
-            // outParam ends up holding the hospital request rather than the input.
+            // Whether analysis is on or off, the input is passed through unchanged.
             if (Global.curEvt.ext.isOpenAnalysis == true)
             {
                 #region 获取 服务入参
@@ -47,6 +46,7 @@ namespace DordaVik.Business.Core.SelfServiceMachine.Process.OutPat
                         return Exception(-1, "", outParam);
                     }
                 }
+                outParam = input.ToString();
             }
             else 
             {
