@@ -136,10 +136,10 @@ namespace DordaVik.Common
         }
 
         // 异步显示窗体
-        public async void ShowAsync()
+        public void ShowAsync()
         {
-            // 异步显示窗体
-            await Task.Run(() => progressBar1.Show());
+            // Show is modeless and returns at once; it is called on the UI thread that owns the form.
+            Show();
         }
 
 

@@ -1,5 +1,8 @@
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
+using System.Windows.Forms;
 using DordaVik.Business;
 using DordaVik.Common;
 using DordaVik.Helper;
@@ -127,6 +130,16 @@ namespace DordaVik.Tests
 
             body["data"]["feeSumamt"] = 1.25m;
             Assert.False(helper.verify(body, signData));
+        }
+
+        [Fact]
+        public void ProgressDialogShowAsyncShowsTheForm()
+        {
+            using (ProgressDialog dialog = new ProgressDialog())
+            {
+                dialog.ShowAsync();
+                Assert.True(dialog.Visible);
+            }
         }
     }
 }
