@@ -114,6 +114,17 @@ namespace DordaVik.Tests
         }
 
         [Fact]
+        public void RegistrationInfoSettlesWithTheVisitTypeItUploads()
+        {
+            Patient();
+            OrganizePatientRegistrationInfo step = new OrganizePatientRegistrationInfo();
+            Assert.True(step.Process(new JObject()).code == 0, step.outParam);
+            JObject info = JObject.Parse(step.outParam);
+            Assert.Equal("11", (string)info["mdtrtinfo"]["med_type"]);
+            Assert.Equal("11", (string)info["settlement"]["med_type"]);
+        }
+
+        [Fact]
         public void KioskAdmissionRefusesTheCardOfAnotherPerson()
         {
             string path = Path.Combine(fx.StateDir, "bin", "data", "card.json"), text = File.ReadAllText(path);

@@ -33,8 +33,8 @@ namespace DordaVik.Business.Core.SelfServiceMachine.Process.OutPat
                 #region HisResult["diseinfo"]
                 JArray diseinfo = JArray.Parse(JsonHelper.getDestValue(rtnDiag, "diseinfo"));
 
-                // An empty medType on the patient falls back to "11" for the visit upload. The
-                // settlement block below still sends the raw value, which may be empty.
+                // An empty medType on the patient falls back to "11" for the visit upload and the
+                // settlement block below.
                 string medType = string.IsNullOrEmpty(Global.pat.medType) ? "11" : Global.pat.medType;//非异地就诊传入"11"
                 string payType = "01";//自费
 
@@ -134,7 +134,7 @@ namespace DordaVik.Business.Core.SelfServiceMachine.Process.OutPat
                 settlement.Add("psn_no", Global.pat.psn_no);                        //人员编号
                 settlement.Add("mdtrt_cert_type", Global.pat.mdtrtcertType);        //就诊凭证类型
                 settlement.Add("mdtrt_cert_no", Global.pat.mdtrtcertNO);            //就诊凭证编号
-                settlement.Add("med_type", Global.pat.medType);                     //就医方式
+                settlement.Add("med_type", medType);                                //就医方式
                 // This is left empty on purpose. PreSettlement fills it from the fee summary just
                 // before calling 2206.
                 settlement.Add("medfee_sumamt", "");                                //医疗费总额
