@@ -114,12 +114,16 @@ namespace DordaVik.Common
         }
 
         /// <summary>
-        /// Touches the control without Invoke; DataLoader calls it from the worker thread.
+        /// DataLoader calls it from the worker thread, so the control is set through Invoke
+        /// once the handle exists.
         /// </summary>
         public void SetProgress(int max)
         {
             maximum = max;
-            progressBar1.Maximum = maximum;
+            if (this.InvokeRequired)
+                this.Invoke(new Action(() => progressBar1.Maximum = maximum));
+            else
+                progressBar1.Maximum = maximum;
         }
 
         // 属性来设置状态信息

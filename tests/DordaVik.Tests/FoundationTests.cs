@@ -141,5 +141,21 @@ namespace DordaVik.Tests
                 Assert.True(dialog.Visible);
             }
         }
+
+        [Fact]
+        public void ProgressDialogTakesTheTotalFromTheWorkerOnItsOwnThread()
+        {
+            using (ProgressDialog dialog = new ProgressDialog())
+            {
+                dialog.Show();
+                // as DataLoader sets the total from its worker once the dialog shows
+                int uiThread = Thread.CurrentThread.ManagedThreadId, touchedOn = 0;
+                dialog.Controls.OfType<ProgressBar>().Single().Invalidated += (s, e) => touchedOn = Thread.CurrentThread.ManagedThreadId;
+                Thread worker = new Thread(() => dialog.SetProgress(5));
+                worker.Start();
+                while (!worker.Join(20)) Application.DoEvents();
+                Assert.Equal(uiThread, touchedOn);
+            }
+        }
     }
 }
