@@ -235,9 +235,9 @@ namespace DordaVik.Common
         private static bool EnumWindowsProc(IntPtr hwnd, uint lParam)
 		{
 			uint num = 0u;
-			// Only parentless windows are taken. The first one owned by the process ends the
-			// enumeration.
-			if (GetParent(hwnd) == IntPtr.Zero)
+			// Only visible parentless windows are taken, so hidden helper windows are passed over.
+			// The first one owned by the process ends the enumeration.
+			if (GetParent(hwnd) == IntPtr.Zero && IsWindowVisible(new HandleRef(null, hwnd)))
 			{
 				GetWindowThreadProcessId(hwnd, ref num);
 				if (num == lParam)
