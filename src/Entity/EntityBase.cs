@@ -92,7 +92,8 @@ namespace DordaVik.Entity
                 AddDGVColumn(dgv, headerText, property.Name, colWidth, isAdapter);
             }
 
-            //添加根据表头和内容自动调整宽度
+            //添加根据表头和内容自动调整宽度（先去掉上次调用挂上的，避免重复）
+            dgv.CellValueChanged -= new DataGridViewCellEventHandler(DataGridView_CellValueChanged);
             dgv.CellValueChanged += new DataGridViewCellEventHandler(DataGridView_CellValueChanged);
         }
 
