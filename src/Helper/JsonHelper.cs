@@ -175,9 +175,8 @@ namespace DordaVik.Helper
                 bool isInStr = false;
                 while ((ch = sr.Read()) > -1)
                 {
-                    // Quote tracking only looks one character back, so an escaped backslash before
-                    // a closing quote ("\\\"" pattern, e.g. "a\\") is read as an escaped quote,
-                    // and string state then flips wrongly for the rest of the input.
+                    // Quote tracking looks one character back. A backslash that was itself escaped
+                    // is not kept as last, so the closing quote of e.g. "a\\" still ends the string.
                     if (last != '\\' && ch == '"')
                     {
                         if (!isInStr)
@@ -193,7 +192,7 @@ namespace DordaVik.Helper
                     // survive, e.g. {"a": "x y"} becomes {"a":"x y"}.
                     if (!char.IsWhiteSpace((char)ch) || isInStr)
                         sb.Append((char)ch);
-                    last = ch;
+                    last = (last == '\\' && ch == '\\') ? -1 : ch;
                 }
             }
             return sb.ToString();
