@@ -23,9 +23,9 @@ namespace DordaVik.Common
 			// the epoch for a clock eight hours ahead of UTC, regardless of the machine's zone.
 			DateTime dateString = new DateTime(1970, 1, 1, 8, 0, 0);
 
-			// Seconds, not milliseconds. Convert.ToInt32 rounds and throws OverflowException for
-			// dates past 2038-01-19 or before 1901.
-			long timeStamp = Convert.ToInt32(dateTime.Subtract(dateString).TotalSeconds);
+			// Seconds, not milliseconds. Convert.ToInt64 rounds to the nearest second as before,
+			// and dates before 1901 or past 2038-01-19 fit as well.
+			long timeStamp = Convert.ToInt64(dateTime.Subtract(dateString).TotalSeconds);
 			
 			return timeStamp;
 		}
