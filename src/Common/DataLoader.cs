@@ -39,6 +39,11 @@ namespace DordaVik.Common
         }
         public void StartQueryExportData(int total, Action<int, string> onCompleted)
         {
+            // While the worker is busy a second start does nothing, so the dialog of the running
+            // work stays the one that completion closes.
+            if (_backgroundWorker.IsBusy)
+                return;
+
             //初始化进度条
             progressDialog = new ProgressDialog(_backgroundWorker);
 
@@ -50,11 +55,6 @@ namespace DordaVik.Common
             {
                 progressDialog.Show(mainForm);
             }
-
-            // If the worker is busy this returns after already opening a second dialog, and that
-            // dialog is never closed.
-            if (_backgroundWorker.IsBusy)
-                return;
 
             _onCompleted = onCompleted;
             _backgroundWorker.RunWorkerAsync(total);
