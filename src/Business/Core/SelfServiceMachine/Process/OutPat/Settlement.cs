@@ -45,8 +45,11 @@ namespace DordaVik.Business.Core.SelfServiceMachine.Process.OutPat
 
             JObject output = JObject.Parse(outParam);
 
-            // The return code is ignored. outParam is parsed on the next line as it stands.
-            hBus.returnToFrontEndAfterSettlement(rtnCenter, output, out outParam);
+            if (hBus.returnToFrontEndAfterSettlement(rtnCenter, output, out outParam) != 0)
+            {
+                outParam = JsonHelper.setExceptionJson(-1, "结算成功，但组织返回结算信息失败", outParam).ToString();
+                return Exception(-1, "", outParam);
+            }
 
             outParam = JsonHelper.setIrisReturnValue(0, "结算成功", JObject.Parse(outParam)).ToString();
             return Success();
