@@ -69,7 +69,7 @@ namespace DordaVik.Common
 
 
             // Cancellation is raised as an exception from inside the callback, so it reaches
-            // RunWorkerCompleted as e.Error, not e.Cancelled, and the error message box is shown.
+            // RunWorkerCompleted as e.Error, which is taken there as a cancellation.
             var result = _queryExportDataAction(out err, progress =>
             {
                 if (!_backgroundWorker.CancellationPending)
@@ -98,12 +98,12 @@ namespace DordaVik.Common
             // 工作完成后关闭进度条窗口
             progressDialog.Close();
 
-            if (e.Error != null)
+            if (e.Error != null && !(e.Error is OperationCanceledException))
             {
                 MessageBox.Show("An error occurred: " + e.Error.Message);
                 // 处理工作线程中的异常
             }
-            else if (e.Cancelled)
+            else if (e.Cancelled || e.Error is OperationCanceledException)
             {
                 MessageBox.Show("Operation was cancelled.");
                 // 处理工作线程被取消的情况
