@@ -353,11 +353,11 @@ namespace DordaVik.Common
 								tempstring = m_DataView.Rows[i].Cells[j].Value.ToString();
 								// Line breaks and tabs are turned into spaces so that one value
 								// cannot split into extra rows or cells.
-								if (tempstring.IndexOf("\r\n") > 0)
+								if (tempstring.IndexOfAny(new char[] { '\r', '\n' }) >= 0)
 								{
-									tempstring = tempstring.Replace("\r\n", " ");
+									tempstring = tempstring.Replace("\r\n", " ").Replace('\r', ' ').Replace('\n', ' ');
 								}
-								if (tempstring.IndexOf("\t") > 0)
+								if (tempstring.IndexOf("\t") >= 0)
 								{
 									tempstring = tempstring.Replace("\t", " ");
 								}
