@@ -336,7 +336,8 @@ namespace DordaVik.Common
 						}
 						else
 						{
-							text = text + m_DataView.Rows[i].Cells[0].Value.ToString() + Convert.ToChar(9).ToString();
+							// Line breaks and tabs become spaces here too, as for the values below.
+							text = text + m_DataView.Rows[i].Cells[0].Value.ToString().Replace("\r\n", " ").Replace('\r', ' ').Replace('\n', ' ').Replace('\t', ' ') + Convert.ToChar(9).ToString();
 						}
 					}
 					for (int j = 1; j < m_DataView.Columns.Count; j++)
