@@ -468,7 +468,6 @@ Global.writeLog("1");
                     Global.inf.MobilePay.privateKey);
                 string pInputMP = JsonHelper.setMPCenterInpar(funNO, joInput);
                 Global.curEvt.URL = Global.inf.MobilePay.url + appURL;
-                Global.inf.centerURL = Global.curEvt.URL;
                 #endregion
 
                 string outputData = "";

@@ -1,5 +1,6 @@
 using System.IO;
 using DordaVik.Business;
+using DordaVik.Helper;
 using DordaVik.Variables;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -67,6 +68,16 @@ namespace DordaVik.Tests
 
             Global.pat = new Patients();
             Assert.Equal(-1, new MobilePay(saved, out msg).MobilePayCancelSettlement(out msg));
+        }
+
+        [Fact]
+        public void CentreCallAfterAMobilePayCallStillReachesTheCentre()
+        {
+            Global.inf.centerURL = ServerFixture.BaseUrl + "/center";
+            InvokeHelper invoker = new InvokeHelper();
+            invoker.invokeMPService("6301", "{\"payOrdId\":\"NO-SUCH-ORDER\"}");
+            JObject rtn = invoker.invokeCenterService("Q002", JsonHelper.setCenterInpar("Q002", "{\"data\":{\"psn_no\":\"P0003\"}}"));
+            Assert.Equal("0", (string)rtn["infcode"]);
         }
 
         [Fact]
