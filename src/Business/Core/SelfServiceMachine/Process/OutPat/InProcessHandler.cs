@@ -36,7 +36,9 @@ namespace DordaVik.Business.Core.SelfServiceMachine.Process.OutPat
                 {
                     PreAndInProcessAnalysisForm preAndIn = new PreAndInProcessAnalysisForm(body2);
                     // Flagged items must be confirmed with OK; any other result aborts the flow.
-                    if (preAndIn.ShowDialog() != DialogResult.OK)
+                    DialogResult answer = preAndIn.ShowDialog();
+                    preAndIn.Dispose();
+                    if (answer != DialogResult.OK)
                     {
                         errMsg = "事前事中审核不通过，操作员取消!";
                         outParam = JsonHelper.setExceptionJson(-1, "【3102】医保明细审核事中分析服务调用失败：", errMsg).ToString();
