@@ -39,7 +39,9 @@ namespace DordaVik.Business.Core.SelfServiceMachine.Process.OutPat
                 if (result.HasValues)
                 {
                     PreAndInProcessAnalysisForm form = new PreAndInProcessAnalysisForm(rtnCenter);
-                    if (form.ShowDialog() != System.Windows.Forms.DialogResult.OK)
+                    System.Windows.Forms.DialogResult answer = form.ShowDialog();
+                    form.Dispose();
+                    if (answer != System.Windows.Forms.DialogResult.OK)
                     {
                         errMsg = "事前事中审核不通过，操作员取消!";
                         outParam = JsonHelper.setExceptionJson(-1, "【3101】医保明细审核事前分析服务调用失败：", errMsg).ToString();
