@@ -85,6 +85,10 @@ namespace DordaVik.Business.Core.SelfServiceMachine.Process.ReadCard
                 outParam = JsonHelper.setExceptionJson(-1, "患者参保信息展示", e.Message).ToString();
                 return Exception(-1, "", outParam);
             }
+            finally
+            {
+                piif.Dispose();
+            }
         }
     }
 }
