@@ -722,11 +722,11 @@ namespace DordaVik.Business
                 outpatientRegistration.DtDiagnose = (DataTable)filterDia.ToObject(typeof(DataTable));
                 if (outpatientRegistration.ShowDialog() == DialogResult.OK)
                 {
-                    string diacode1 = "";
-                    string diaName1 = "";
+                    string diacode1 = outpatientRegistration.diseCodg;
+                    string diaName1 = outpatientRegistration.diseName;
                     // The HIS discharge main diagnosis is used only when the form left the disease
-                    // code or name empty. Otherwise the values stay empty unless the birth branch
-                    // below fills them.
+                    // code or name empty. Otherwise the form's values are sent unless the birth
+                    // branch below replaces them.
                     if (string.IsNullOrEmpty(outpatientRegistration.diseCodg))
                     {
                         diacode1 = JsonHelper.getDestValue(joHisRtnInfo, "mdtrtinfo.dscg_maindiag_code");

@@ -145,6 +145,22 @@ namespace DordaVik.Tests
         }
 
         [Fact]
+        public void DischargeRegistrationSendsTheDiagnosisChosenOnTheForm()
+        {
+            Global.pat.RYorCY = "2";
+            Global.pat.mdtrtID = "MD-DSCG";
+            Global.pat.insuType = "310";
+            Global.pat.medType = "21";
+            JObject his = JObject.Parse(@"{mdtrtinfo:{dscg_maindiag_code:'K35.800',dscg_maindiag_name:'急性阑尾炎'},diseinfo:[
+                {diag_code:'K35.800',diag_name:'急性阑尾炎',diaTypeCode:'DIS',maindiag_flag:'1'},{diag_code:'R50.900',diag_name:'发热',diaTypeCode:'DIS',maindiag_flag:'0'}]}");
+            DialogHelper.Answer<OutpatientRegistration>(f => f.dgvDiagnose.CurrentCell = f.dgvDiagnose.Rows[1].Cells[0]);
+            Assert.Equal(0, hBus.showDischargeRegisterForm("2303", new JObject(), his, out msg));
+            JToken dscg = JObject.Parse(msg)["DischargeRegister"]["dscginfo"];
+            Assert.Equal("R50.900", (string)dscg["dise_codg"]);
+            Assert.Equal("发热", (string)dscg["dise_name"]);
+        }
+
+        [Fact]
         public void AMatchSavedInBasicDataLetsTheHisItemConvert()
         {
             JObject hisFee = new JObject { ["data"] = new JArray(new JObject { ["medins_list_codg"] = "YP0001", ["medins_list_name"] = "阿莫西林胶囊", ["det_item_fee_sumamt"] = 12.5 }) };
