@@ -1466,6 +1466,7 @@ namespace DordaVik.Business
             ///事中分析
             if (PreOrInprocessAnalysis("IPPreSetTrigScen", "3102", out errMsg) != 0)
             {
+                outParam = ((JObject)JsonHelper.setExceptionJson(-1, "【3102】医保明细审核事中分析服务调用失败", errMsg)).ToString();
                 return -1;
             }
 
