@@ -1814,7 +1814,7 @@ namespace DordaVik.Business
                         ///上传反馈结果
                         JObject joIpt = new JObject();
                         JObject Inpar = new JObject();
-                        Inpar.Add("warn_type", 1);
+                        Inpar.Add("warn_type", 2);
                         Inpar.Add("warns", preAndInProcessAnalysisForm.jaWarns);
                         joIpt.Add("data", Inpar);
 
