@@ -228,7 +228,10 @@ namespace DordaVik.Common
 			finally
 			{
 				// This runs on success and on failure, so the hidden Excel instance is shut down
-				// either way.
+				// either way. The sheet and workbook are released first, so they do not keep it
+				// running.
+				Marshal.ReleaseComObject(worksheet);
+				Marshal.ReleaseComObject(workbook);
 				EndReport();
 			}
 		}
@@ -236,10 +239,13 @@ namespace DordaVik.Common
 		private static void EndReport()
 		{
 			// Each quit call can throw once Excel is already closing, so errors are ignored and
-			// the release steps in finally still run.
+			// the release steps in finally still run. Workbooks is taken before the quit, since
+			// reading it afterwards throws and would skip the release.
+			Microsoft.Office.Interop.Excel.Workbooks workbooks = null;
 			try
 			{
-				m_xlApp.Workbooks.Close();
+				workbooks = m_xlApp.Workbooks;
+				workbooks.Close();
 				m_xlApp.Workbooks.Application.Quit();
 				m_xlApp.Application.Quit();
 				m_xlApp.Quit();
@@ -251,9 +257,10 @@ namespace DordaVik.Common
 			{
 				try
 				{
-					Marshal.ReleaseComObject(m_xlApp.Workbooks);
-					Marshal.ReleaseComObject(m_xlApp.Application);
-					Marshal.ReleaseComObject(m_xlApp);
+					// Nothing is read from Excel here. Final release drops every reference the
+					// wrappers took, m_xlApp.Application included, as it is the same object.
+					if (workbooks != null) Marshal.FinalReleaseComObject(workbooks);
+					Marshal.FinalReleaseComObject(m_xlApp);
 					m_xlApp = null;
 				}
 				catch
@@ -266,9 +273,10 @@ namespace DordaVik.Common
 				catch
 				{
 				}
-				// This collects the runtime wrappers still holding COM references, so the Excel
-				// process can exit.
+				// This collects the runtime wrappers still holding COM references, ranges among
+				// them, and waits for their release, so the Excel process can exit.
 				GC.Collect();
+				GC.WaitForPendingFinalizers();
 			}
 		}
 
