@@ -6,8 +6,8 @@ using System;
 namespace DordaVik.Entity.WorkInjury.Response
 {
     /// <summary>
-    /// Deserialization needs brdy to hold a parseable date and the emp_ and al/yl fields to hold
-    /// numbers. emp_name is a decimal, so a textual employer name fails to convert.
+    /// Deserialization needs brdy to hold a parseable date and emp_no and the al/yl fields to hold
+    /// numbers.
     /// </summary>
     class RespQ002
     {
@@ -45,7 +45,7 @@ namespace DordaVik.Entity.WorkInjury.Response
         /// 用人单位名称
         /// </summary>
 
-        public decimal emp_name { get; set; }
+        public string emp_name { get; set; }
         /// <summary>
         /// 高疗保险起付标准
         /// </summary>
