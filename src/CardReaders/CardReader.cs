@@ -282,7 +282,7 @@ namespace DordaVik.CardReaders
             eCTokenData.officeId = Variables.Global.user.officeID;
             eCTokenData.officeName = Variables.Global.user.officeName;
             eCTokenData.businessType = Variables.Global.pat.card.ecBizType;
-            eCTokenData.outBizNo = DateTime.Now.ToString("yyyyMMddHHmmss") + Variables.Global.inf.hospitalNO + rInt.ToString().Substring(0, 5);
+            eCTokenData.outBizNo = Variables.Global.pat.card.outBizNo;
 
             NationECInput nationECInput = new NationECInput();
             nationECInput.data = eCTokenData;
@@ -315,10 +315,7 @@ namespace DordaVik.CardReaders
             // Only this step falls back to "01102" when no business type is set. The auth step
             // above sends whatever ecBizType holds, including null.
             authCheckData.businessType = Variables.Global.pat.card.ecBizType??"01102";
-            // This is recomputed with a fresh timestamp, so it can differ from the outBizNo sent
-            // in the auth step by the seconds that passed. The stored value is the one sent with
-            // the check.
-            Variables.Global.pat.card.outBizNo = DateTime.Now.ToString("yyyyMMddHHmmss") + Variables.Global.inf.hospitalNO + rInt.ToString().Substring(0, 5);
+            // The check carries the same outBizNo as the auth step, however long the auth took.
             authCheckData.outBizNo = Variables.Global.pat.card.outBizNo;
             authCheckData.authNo = authNo;
 
