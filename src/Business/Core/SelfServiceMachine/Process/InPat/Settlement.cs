@@ -45,7 +45,11 @@ namespace DordaVik.Business.Core.SelfServiceMachine.Process.InPat
                 outParam = JsonHelper.setExceptionJson(-1, "返回结算信息给HIS", outParam).ToString();
                 return Exception(outParam);
             }
-            hBus.returnToFrontEndAfterSettlement(jo_2304, JObject.Parse(outParam), out outParam);
+            if (hBus.returnToFrontEndAfterSettlement(jo_2304, JObject.Parse(outParam), out outParam) != 0)
+            {
+                outParam = JsonHelper.setExceptionJson(-1, "结算成功，但组织返回结算信息失败", outParam).ToString();
+                return Exception(outParam);
+            }
             outParam = JsonHelper.setIrisReturnValue(0, "结算成功", JObject.Parse(outParam)).ToString();
             return Success();
         }
