@@ -1269,7 +1269,8 @@ namespace DordaVik
                         Global.pat.SettID_YBJSB = JsonHelper.getDestValue(joBK1, "result.data[0].SettlementID");                  // 从mi服务中获取SettlementID
 
                         // A mismatch does not stop the reversal: it carries on with the platform's
-                        // settlement ID, and this message comes back in the result of the success answer.
+                        // settlement ID, and this message comes back in the result of the success answer
+                        // unless a 2405 failure below replaces it.
                         if (Global.pat.settlID != Global.pat.SettID_YBJSB)       // 两处获取的SettlementID不一致时，提示可能存在HIS单边账
                         {
                             errRtn = JsonHelper.setExceptionJson(-1, "Settlement 交易", "通过09010059服务获取到的SettlementID<" + Global.pat.settlID + ">与DLL通过SQL语句" + joQuery1 + ",获取到的SettlementID<" + Global.pat.SettID_YBJSB + ">不同,可能存在HIS单边账,请联系医保开发人员处理该笔结算记录！").ToString();
@@ -1315,16 +1316,16 @@ namespace DordaVik
                             return errRtn;
                         }
 
-                        // Code 0 comes back even though 2405 failed here. By this point the center
-                        // and platform settlements are already cancelled, so the caller is not
-                        // told to retry the whole reversal.
+                        // A 2405 failure does not stop the reversal. By this point the center
+                        // and platform settlements are already cancelled, so the fee and HIS
+                        // cancellations below still run, and this message (code 0) comes back in
+                        // the result of the success answer.
                         if (cBus.cancleRegister("2405", out outParam) != 0)
                         {
                             errRtn = JsonHelper.setExceptionJson(0, "中心，医保平台及HIS结算信息取消成功，取消出院登记失败！请手工取消出院登记！", outParam).ToString();
-                            return errRtn;
                         }
                         // Both results are ignored. Fee cancellation and local fee deletion are
-                        // best effort once the settlement and discharge registration are gone.
+                        // best effort once the settlement is gone.
                         cBus.cancleFeeUpload("2302", out patInfo);          //取消费用上传
                         mIS.deleteFee(out patInfo);
 

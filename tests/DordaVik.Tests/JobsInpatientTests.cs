@@ -144,6 +144,42 @@ namespace DordaVik.Tests
         }
 
         [Fact]
+        public void ReversalCancelsTheHisSettlementWhenTheCentreKeepsTheDischarge()
+        {
+            Admit();
+            string other = "";
+            bool open = true;
+            try
+            {
+                DialogHelper.Answer<FeeUpload>(null);
+                Assert.Equal(0, (int)Job(insu.FeeUpload, "Z3")["errorCode"]);
+                DialogHelper.Answer<OutpatientRegistration>(null);
+                DialogHelper.Answer<SettlementInfo>(null);
+                JObject setl = Job(insu.Settlement, "Z5");
+                Assert.Equal("结算成功", (string)setl["errorMessage"]);
+                // a later fee of the stay settled at the centre on its own: while it stands the centre refuses 2405
+                JObject fee = new JObject { ["feedetl_sn"] = "F2201-LATE", ["mdtrt_id"] = mdtrtId, ["psn_no"] = "P0001", ["med_list_codg"] = "002502010010000", ["cnt"] = 1, ["pric"] = 20 };
+                Assert.Equal(0, (int)new InvokeHelper().invokeCenterService("2301", JsonHelper.setCenterInpar("2301", new JObject { ["feedetail"] = new JArray(fee) }))["infcode"]);
+                other = (string)Centre("2304", new JObject { ["mdtrt_id"] = mdtrtId, ["psn_no"] = "P0001" })["output"]["setlinfo"]["setl_id"];
+
+                JObject rev = Job(insu.Settlement, "Z5C", null, AdmObj((string)setl["result"]["output"]["setlinfo"]["setl_id"]));
+                Assert.Equal("取消结算成功", (string)rev["errorMessage"]);
+                Assert.Contains("取消出院登记失败", (string)rev.SelectToken("result.errorMessage"));
+                // once the centre's own settlement and the discharge are undone the stay closes, which HIS refuses while it is settled
+                Assert.Equal(0, (int)Centre("2305", new JObject { ["setl_id"] = other })["infcode"]);
+                other = "";
+                Assert.Equal(0, (int)Centre("2405", new JObject { ["mdtrt_id"] = mdtrtId })["infcode"]);
+                Assert.Equal("取消医保登记成功", CloseStay());
+                open = false;
+            }
+            finally
+            {
+                if (other != "") foreach (string f in new[] { "2305", "2405" }) Centre(f, new JObject { ["setl_id"] = other, ["mdtrt_id"] = mdtrtId });
+                if (open) CloseStay();
+            }
+        }
+
+        [Fact]
         public void WithAnalysisOnFeeUploadAndSettlementShowTheCentresWarningsAndTheFeedbackIsStored()
         {
             string ini = Path.Combine(Global.curEvt.path, "INSUConfigure.ini"), text = File.ReadAllText(ini);
