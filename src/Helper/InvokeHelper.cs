@@ -625,27 +625,26 @@ Global.writeLog("1");
                 {
 
                     //根据请求对象向请求的原始Stream对象中写入数据
-                    StreamWriter streamWriter = new StreamWriter(generatedHttpRequest.GetRequestStream());
+                    using (StreamWriter streamWriter = new StreamWriter(generatedHttpRequest.GetRequestStream()))
+                    {
+                        //将请求消息的Body写入请求的原始Stream
+                        streamWriter.Write(httpRequest.body);
 
-                    //将请求消息的Body写入请求的原始Stream
-                    streamWriter.Write(httpRequest.body);
-
-                    streamWriter.Flush();
+                        streamWriter.Flush();
+                    }
 
 
 
 
                     //获得http的响应对象
-                    var webResponse = (HttpWebResponse)generatedHttpRequest.GetResponse();
-
+                    using (var webResponse = (HttpWebResponse)generatedHttpRequest.GetResponse())
                     //为了获取响应的消息的Body，根据响应对象新建一个Stream读对象
-                    StreamReader streamReader = new StreamReader(webResponse.GetResponseStream());
-
-
-
-                    //将响应消息的Body从StreamReader读取出来
-                    resultString = streamReader.ReadToEnd();
-                    webResponse.Close();
+                    using (StreamReader streamReader = new StreamReader(webResponse.GetResponseStream()))
+                    {
+                        //将响应消息的Body从StreamReader读取出来
+                        resultString = streamReader.ReadToEnd();
+                        webResponse.Close();
+                    }
                     resultOut = JObject.Parse(resultString);
                     return resultOut;
                 }
@@ -657,9 +656,12 @@ Global.writeLog("1");
                     if (webResponse != null)
                     {
                         //根据响应对象新建一个Stream读对象
-                        StreamReader streamReader = new StreamReader(webResponse.GetResponseStream());
-                        //将响应消息的Body从StreamReader读取出来
-                        return JsonHelper.setExceptionJson(-99, "centerServeiceInvok中获得响应流异常(a)", streamReader.ReadToEnd() + "异常内容：" + ex.Message);
+                        using (webResponse)
+                        using (StreamReader streamReader = new StreamReader(webResponse.GetResponseStream()))
+                        {
+                            //将响应消息的Body从StreamReader读取出来
+                            return JsonHelper.setExceptionJson(-99, "centerServeiceInvok中获得响应流异常(a)", streamReader.ReadToEnd() + "异常内容：" + ex.Message);
+                        }
 
 
 
