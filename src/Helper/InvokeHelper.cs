@@ -282,6 +282,9 @@ namespace DordaVik.Helper
     
 byte[] prefixBytes = Encoding.UTF8.GetBytes(jsonPrefix);
 byte[] suffixBytes = Encoding.UTF8.GetBytes(jsonSuffix);
+        // 设置内容长度并关闭写缓冲，请求体边读边发，不整体缓存在内存中
+        httpWebRequest.ContentLength = prefixBytes.Length + base64Length + suffixBytes.Length;
+        httpWebRequest.AllowWriteStreamBuffering = false;
         
         using (Stream reqStream = httpWebRequest.GetRequestStream())
         {
