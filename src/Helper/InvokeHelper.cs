@@ -542,8 +542,6 @@ Global.writeLog("1");
             {
                 //更新日志，记录调用记录
                 Global.writeLog(funNO + "(" + Global.curEvt.URL + ")", joInput.ToString(), mpResult.ToString());
-                //保存与医保中心的交易日志
-                this.saveCenterLog(joInput.ToString(), mpResult.ToString(), joInput.ToString(), mpResult.ToString());
             }
 
             return mpResult;
@@ -865,8 +863,6 @@ Global.writeLog("1");
             {
                 //更新日志，记录调用记录
                 Global.writeLog(funNO + "(" + Global.curEvt.URL + ")", joInput.ToString(), resultInfo.ToString());
-                //保存与医保中心的交易日志
-                this.saveCenterLog(joInput.ToString(), resultInfo.ToString(), joInput.ToString(), resultInfo.ToString());
             }
         }
 
