@@ -958,7 +958,7 @@ namespace DordaVik
                         if (cBus.cancleSettlement("2208", out outParam) != 0)// 撤销结算
                         {
                             int i = outParam.IndexOf("获取到的就诊信息为无效状态，不能办理结算撤销业务");
-                            if (i != 0)
+                            if (i < 0)
                             {
                                 DialogResult rst = MessageBox.Show("医保中心提示：" + outParam + "，是否强制撤销HIS结算信息？", "提示", MessageBoxButtons.YesNo);
                                 if (DialogResult.Yes != rst)

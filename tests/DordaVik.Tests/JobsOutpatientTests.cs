@@ -2,6 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using DordaVik.Business;
 using DordaVik.Forms;
@@ -118,6 +122,36 @@ namespace DordaVik.Tests
             // 中心恢复后再撤销：中心结算、费用和登记撤销，HIS已无可撤销的结算
             rtn = M5C(setl);
             Assert.Contains("取消HIS结算信息", (string)rtn["errorMessage"]);
+        }
+
+        [Fact]
+        public void RepeatedCancellationFindsTheRefundWhenTheCentresReasonHasAPrefix()
+        {
+            Assert.True((int)M5(false)["errorCode"] == 0);
+            JObject setl = (JObject)Settlements("BillType = 1 AND ValidFlag = 1").Single();
+            Assert.True((int)M5C(setl)["errorCode"] == 0);
+
+            // HIS sends the cancellation again, to a centre that puts the function number before its reason
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            string url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/center/";
+            probe.Stop();
+            using (var centre = new HttpListener())
+            {
+                centre.Prefixes.Add(url);
+                centre.Start();
+                Task.Run(() =>
+                {
+                    byte[] body = Encoding.UTF8.GetBytes("{\"infcode\":-1,\"err_msg\":\"[2208]获取到的就诊信息为无效状态，不能办理结算撤销业务\"}");
+                    while (true)
+                        using (HttpListenerResponse answer = centre.GetContext().Response) answer.OutputStream.Write(body, 0, body.Length);
+                });
+                // the platform holds the refund, so the cashier is offered the HIS refund alone
+                DialogHelper.MessageAnswer = DialogResult.Yes;
+                JObject rtn = M5C(setl, url);
+                Assert.Equal(0, (int)rtn["errorCode"]);
+                Assert.Contains("已成功退费但在HIS未成功退费", (string)rtn["errorMessage"]);
+            }
         }
 
         [Fact]
