@@ -445,7 +445,7 @@ namespace DordaVik
                         if (cBus.cancleRegister("2404", out outParam) != 0)  // 住院登记撤销
                         {
                             int i = outParam.IndexOf("不存在有效的就诊登记信息");
-                            if (i != 0)
+                            if (i < 0)
                             {
                                 DialogResult rst = MessageBox.Show("医保中心提示：" + outParam + "，是否强制撤销HIS医保登记信息？", "提示", MessageBoxButtons.YesNo);
                                 if (DialogResult.Yes != rst)
