@@ -910,7 +910,11 @@ namespace DordaVik
                         }
                         JObject joOut = JObject.Parse(outParam);
 
-                        hBus.returnToFrontEndAfterSettlement(jo_2207, joOut, out outParam);
+                        if (hBus.returnToFrontEndAfterSettlement(jo_2207, joOut, out outParam) != 0)
+                        {
+                            errRtn = JsonHelper.setExceptionJson(-1, "结算成功，但组织返回结算信息失败", outParam).ToString();
+                            return errRtn;
+                        }
 
                         //一码付处理逻辑
                         if (Global.pat.isOneCodePayEnabled)
@@ -1244,7 +1248,11 @@ namespace DordaVik
                             return errRtn;
                         }
                         JObject joHisOut = JObject.Parse(outParam);
-                        hBus.returnToFrontEndAfterSettlement(jo_2304, joHisOut, out outParam);
+                        if (hBus.returnToFrontEndAfterSettlement(jo_2304, joHisOut, out outParam) != 0)
+                        {
+                            errRtn = JsonHelper.setExceptionJson(-1, "结算成功，但组织返回结算信息失败", outParam).ToString();
+                            return errRtn;
+                        }
 
                         errRtn = JsonHelper.setIrisReturnValue(0, "结算成功", JObject.Parse(outParam)).ToString();
 
