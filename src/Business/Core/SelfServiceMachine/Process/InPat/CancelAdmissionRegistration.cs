@@ -29,7 +29,7 @@ namespace DordaVik.Business.Core.SelfServiceMachine.Process.InPat
             if (cBus.cancleRegister("2404", out outParam) != 0)         // 住院登记撤销
             {
                 // 中心无有效登记时直接撤销平台和HIS登记，其余失败由操作员决定是否强制撤销
-                if (outParam.IndexOf("不存在有效的就诊登记信息") != 0
+                if (outParam.IndexOf("不存在有效的就诊登记信息") < 0
                     && DialogResult.Yes != MessageBox.Show("医保中心提示：" + outParam + "，是否强制撤销HIS医保登记信息？", "提示", MessageBoxButtons.YesNo))
                 {
                     outParam = JsonHelper.setExceptionJson(-1, "中心取消登记失败，", outParam).ToString();
