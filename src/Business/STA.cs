@@ -234,9 +234,8 @@ namespace DordaVik.Business
                     string authNo = JsonHelper.getDestValue(JObject.Parse(outParam), "data.authNo");
                     JObject query = new JObject();
                     query.Add("orgId", Global.inf.hospitalNO);
-                    // This second outBizNo reuses the same random part but takes a fresh
-                    // timestamp, so it can differ from the first in the seconds.
-                    query.Add("outBizNo", DateTime.Now.ToString("yyyyMMddHHmmss") + Global.inf.hospitalNO + rNum.ToString().Substring(0, 5));
+                    // The check carries the same outBizNo as the auth step.
+                    query.Add("outBizNo", outBizNo);
                     query.Add("authNo", authNo);
                     query.Add("businessType", Global.pat.card.ecBizType);
                     query.Add("operatorId", Global.user.ID);
