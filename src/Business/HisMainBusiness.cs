@@ -1264,14 +1264,14 @@ namespace DordaVik.Business
 
                 if (JsonHelper.parseCenterRtnValue(joIpt, out errMsg) != 0)
                 {
-                    joRtn = (JObject)JsonHelper.setExceptionJson(-100, "下载异常", errMsg);
+                    joRtn = JsonHelper.setExceptionJson(-100, "下载异常", errMsg);
                     return joRtn;
                 }
                 string fileName = JsonHelper.getDestValue(joIpt, "output.filename");
                 JObject joSave = cBus.SaveFile(joIpt, inParam);
                 if (JsonHelper.parseIrisRtnValue(joSave, out errMsg) != 0)
                 {
-                    joRtn = (JObject)JsonHelper.setExceptionJson(-100, "保存文件异常", errMsg);
+                    joRtn = JsonHelper.setExceptionJson(-100, "保存文件异常", errMsg);
                     return joRtn;
                 }
                 string strZipFile = joSave["filePath"].ToString();
@@ -1283,7 +1283,7 @@ namespace DordaVik.Business
                 string strDic = parentDir + @"\" + fileName.Substring(0, fileName.Length - 4);
                 if (tools.ExtractFile(strZipFile, parentDir, out errMsg) != 0)        //调用zip解压程序，进行压缩包解析
                 {
-                    joRtn = (JObject)JsonHelper.setExceptionJson(-100, "提取文件", errMsg);
+                    joRtn = JsonHelper.setExceptionJson(-100, "提取文件", errMsg);
                     return joRtn;
                 }
                 joRtn = (JObject)joSave.DeepClone();
@@ -1296,7 +1296,7 @@ namespace DordaVik.Business
             {
                 // errMsg holds whatever the last completed step left, so it may be empty when the
                 // exception came from parsing or extraction.
-                joRtn = (JObject)JsonHelper.setExceptionJson(-100, "下载中心目录", errMsg);
+                joRtn = JsonHelper.setExceptionJson(-100, "下载中心目录", errMsg);
                 return joRtn;
             }
             finally
@@ -1354,18 +1354,18 @@ namespace DordaVik.Business
             JObject joRtn = invoker.invokeCenterService("2206", JsonHelper.setCenterInpar("2206", joIpt));//平台结算
             if (JsonHelper.parseCenterRtnValue(joRtn, out outParam) != 0)
             {
-                outParam = ((JObject)JsonHelper.setExceptionJson(-1, "出院预结算", outParam)).ToString();
+                outParam = JsonHelper.setExceptionJson(-1, "出院预结算", outParam).ToString();
                 return -1;
             }
             JObject joSetlinfo = JObject.Parse(JsonHelper.getDestValue(joRtn, "output.setlinfo"));
             if (hIS.preSettlement(joSettlement, joSetlinfo, out outParam) != 0)         //设置his预结算信息
             {
-                outParam = ((JObject)JsonHelper.setExceptionJson(-1, "返回结算信息给HIS", outParam)).ToString();
+                outParam = JsonHelper.setExceptionJson(-1, "返回结算信息给HIS", outParam).ToString();
                 return -1;
             }
             if (mIS.convertSettlementWithInsuCode(joRtn, out outParam) != 0)            //转换医保信息
             {
-                outParam = ((JObject)JsonHelper.setExceptionJson(-1, "结算信息转换", outParam)).ToString();
+                outParam = JsonHelper.setExceptionJson(-1, "结算信息转换", outParam).ToString();
                 return -1;
             }
 
@@ -1397,7 +1397,7 @@ namespace DordaVik.Business
             joRtn3 = JObject.Parse(outParam);
             if (showSettlementForm(joRtn3, out outParam) != 0)
             {
-                outParam = ((JObject)JsonHelper.setExceptionJson(-1, "结算信息展示", outParam)).ToString();
+                outParam = JsonHelper.setExceptionJson(-1, "结算信息展示", outParam).ToString();
                 return -1;
             }
             return 0;
@@ -1414,7 +1414,7 @@ namespace DordaVik.Business
             string errMsg = "";
             if (mIS.getSumFee(out errMsg) != 0)                                                  //获取各项费用汇总金额
             {
-                outParam = ((JObject)JsonHelper.setExceptionJson(-1, "获取医保费用各项汇总金额", errMsg)).ToString();
+                outParam = JsonHelper.setExceptionJson(-1, "获取医保费用各项汇总金额", errMsg).ToString();
                 return -1;
             }
             JObject joRtn1 = JObject.Parse(errMsg);
@@ -1439,7 +1439,7 @@ namespace DordaVik.Business
             }
             if (mIS.queryRegisterInfo(bizType, out outParam) != 0)                                                //获取就诊登记信息
             {
-                outParam = ((JObject)JsonHelper.setExceptionJson(-1, "查询患者云平台登记信息", outParam)).ToString();
+                outParam = JsonHelper.setExceptionJson(-1, "查询患者云平台登记信息", outParam).ToString();
                 return -1;
             }
 
@@ -1466,13 +1466,13 @@ namespace DordaVik.Business
             ///事中分析
             if (PreOrInprocessAnalysis("IPPreSetTrigScen", "3102", out errMsg) != 0)
             {
-                outParam = ((JObject)JsonHelper.setExceptionJson(-1, "【3102】医保明细审核事中分析服务调用失败", errMsg)).ToString();
+                outParam = JsonHelper.setExceptionJson(-1, "【3102】医保明细审核事中分析服务调用失败", errMsg).ToString();
                 return -1;
             }
 
             if (hIS.getPatDiagnoses(Global.pat, out errMsg) != 0)          //获取病人就诊信息
             {
-                outParam = ((JObject)JsonHelper.setExceptionJson(-1, "getPatDiagnoses", errMsg)).ToString();
+                outParam = JsonHelper.setExceptionJson(-1, "getPatDiagnoses", errMsg).ToString();
                 return -1;
             }
             JObject joRtn2 = new JObject();
@@ -1481,7 +1481,7 @@ namespace DordaVik.Business
             ///展示出院结算
             if (showDischargeRegisterForm(funNO, joRtn1, joRtn2, out outParam) != 0)
             {
-                outParam = ((JObject)JsonHelper.setExceptionJson(-1, "展示出院预结算界面", outParam)).ToString();
+                outParam = JsonHelper.setExceptionJson(-1, "展示出院预结算界面", outParam).ToString();
                 return -1;
             }
             JObject joDischargeInfo = JObject.Parse(outParam);
@@ -1494,7 +1494,7 @@ namespace DordaVik.Business
             joRtn = invoker.invokeCenterService(funNO, JsonHelper.setCenterInpar(funNO, joRtn));//平台结算
             if (JsonHelper.parseCenterRtnValue(joRtn, out outParam) != 0)
             {
-                outParam = ((JObject)JsonHelper.setExceptionJson(-1, "出院预结算", outParam)).ToString();
+                outParam = JsonHelper.setExceptionJson(-1, "出院预结算", outParam).ToString();
                 return -1;
             }
 
@@ -1508,20 +1508,20 @@ namespace DordaVik.Business
                 joInpar.Add("billID", Global.pat.billID);
                 if (hIS.preSettlementInfo(joInpar, joSetlinfo, out outParam) != 0)
                 {
-                    outParam = ((JObject)JsonHelper.setExceptionJson(-1, "出院预结算", outParam)).ToString();
+                    outParam = JsonHelper.setExceptionJson(-1, "出院预结算", outParam).ToString();
                     return -1;
                 }
             }
             if (mIS.convertSettlementWithInsuCode(joRtn, out outParam) != 0)            //小结金额和病种转换
             {
-                outParam = ((JObject)JsonHelper.setExceptionJson(-1, "结算信息转换", outParam)).ToString();
+                outParam = JsonHelper.setExceptionJson(-1, "结算信息转换", outParam).ToString();
                 return -1;
             }
 
             JObject joRtn4 = JObject.Parse(outParam);
             if (showSettlementForm(joRtn4, out outParam) != 0)
             {
-                outParam = ((JObject)JsonHelper.setExceptionJson(-1, "结算信息展示", outParam)).ToString();
+                outParam = JsonHelper.setExceptionJson(-1, "结算信息展示", outParam).ToString();
                 return -1;
             }
             // The discharge info is returned, not the center's reply, so the caller can send the
@@ -1953,7 +1953,7 @@ namespace DordaVik.Business
                 string errMsg;
                 if (JsonHelper.parseCenterRtnValue(joRtn, out errMsg) != 0)
                 {
-                    outparam = ((JObject)JsonHelper.setExceptionJson(-1, "【3103】事前事中服务反馈服务调用失败：", errMsg)).ToString();
+                    outparam = JsonHelper.setExceptionJson(-1, "【3103】事前事中服务反馈服务调用失败：", errMsg).ToString();
                     return -1;
                 }
                 return 0;
