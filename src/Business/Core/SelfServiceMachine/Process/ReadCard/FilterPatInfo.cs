@@ -29,13 +29,13 @@ namespace DordaVik.Business.Core.SelfServiceMachine.Process.ReadCard
             {
                 // Only policies whose psn_insu_stas is "1" are kept; any other value skips the
                 // entry.
-                if (((JObject)insuItem)["psn_insu_stas"].ToString() != "1")
+                if (insuItem["psn_insu_stas"].ToString() != "1")
                 {
                     continue;
                 }
 
                 //1301自助机取 310职工医保、390城乡居民
-                if (((JObject)insuItem)["insutype"].ToString() =="310" || ((JObject)insuItem)["insutype"].ToString() == "390")
+                if (insuItem["insutype"].ToString() =="310" || insuItem["insutype"].ToString() == "390")
                 {
                     // When several 310 or 390 entries pass, the last one in the array wins, since
                     // each match overwrites the one before.
