@@ -11,7 +11,6 @@ namespace DordaVik.Business.Core.SelfServiceMachine.Process.ReadCard
         {
             outParam = "";
             Global.pat.bChangePIN = false;
-            outParam = "";
 
             JObject petInfoJson = new JObject();
             try
