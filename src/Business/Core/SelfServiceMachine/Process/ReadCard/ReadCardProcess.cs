@@ -17,10 +17,10 @@ namespace DordaVik.Business.Core.SelfServiceMachine.Process.ReadCard
             {
                 // ReadCard fills param[0] with a status code, where 0 means success, and param[1]
                 // with the message used on failure.
-                STA obj = new STA();
+                STA sta = new STA();
 
                 object[] param = new object[2];
-                obj.ReadCard(param);
+                sta.ReadCard(param);
 
                 //捕获异常
                 if (Int32.Parse(param[0].ToString()) != 0)
