@@ -26,15 +26,15 @@ namespace DordaVik.Business.Core.SelfServiceMachine.Process.ReadCard
             info.Add("output", output);
             infos.Add(info);
 
-            JObject param1 = new JObject();
-            param1.Add("code", "09010054");
-            param1.Add("params", infos);
+            JObject convertParam = new JObject();
+            convertParam.Add("code", "09010054");
+            convertParam.Add("params", infos);
 
             InvokeHelper ih = new InvokeHelper();
             // The center output is first converted through service 09010054, and the dialog shows
             // that converted result.
-            JObject caseTape = ih.invokeInsuService(param1.ToString(), "患者信息编码转换");
-            PatientInsuInfo piif = new PatientInsuInfo(caseTape);
+            JObject convertedInfo = ih.invokeInsuService(convertParam.ToString(), "患者信息编码转换");
+            PatientInsuInfo piif = new PatientInsuInfo(convertedInfo);
             try
             {
                 if (piif.ShowDialog() == DialogResult.OK)
