@@ -23,18 +23,18 @@ namespace DordaVik.Business.Core.SelfServiceMachine.Process.OutPat
                 JObject tempjson = new JObject();
                 tempjson = JObject.Parse(outParam);
                 // Line breaks are stripped from the serialized input before it is sent to 3102.
-                var body2 = invoker.invokeCenterService("3102", JsonHelper.setCenterInpar("3102", tempjson.ToString().Replace("\r\n", "")));
-                if (JsonHelper.parseCenterRtnValue(body2, out errMsg) != 0)
+                var rtnCenter = invoker.invokeCenterService("3102", JsonHelper.setCenterInpar("3102", tempjson.ToString().Replace("\r\n", "")));
+                if (JsonHelper.parseCenterRtnValue(rtnCenter, out errMsg) != 0)
                 {
                     outParam = JsonHelper.setExceptionJson(-1, "【3102】医保明细审核事中分析服务调用失败：", errMsg).ToString();
                     return Exception(-1, "", outParam);
                 }
 
-                JArray result = JArray.Parse(JsonHelper.getDestValue(body2, "output.result"));
+                JArray result = JArray.Parse(JsonHelper.getDestValue(rtnCenter, "output.result"));
                 // An empty result means nothing was flagged, so no dialog is shown.
                 if (result.HasValues)
                 {
-                    PreAndInProcessAnalysisForm preAndIn = new PreAndInProcessAnalysisForm(body2);
+                    PreAndInProcessAnalysisForm preAndIn = new PreAndInProcessAnalysisForm(rtnCenter);
                     // Flagged items must be confirmed with OK; any other result aborts the flow.
                     DialogResult answer = preAndIn.ShowDialog();
                     preAndIn.Dispose();
