@@ -20,9 +20,9 @@ namespace DordaVik.Business.Core.SelfServiceMachine.Process.OutPat
             JObject data = JObject.Parse(JsonHelper.getDestProperty(signInReq, "data"));
             // One copy is wrapped by setCenterInpar and sent to the centre. The other is wrapped
             // by setCenterInpar_plain, used for the log and kept for saving.
-            JObject data2 = JObject.Parse(JsonHelper.getDestProperty(signInReq, "data"));
+            JObject plainData = JObject.Parse(JsonHelper.getDestProperty(signInReq, "data"));
             data = JObject.Parse(JsonHelper.setCenterInpar("2201", data));
-            data2 = JObject.Parse(JsonHelper.setCenterInpar_plain("2201", data2));
+            plainData = JObject.Parse(JsonHelper.setCenterInpar_plain("2201", plainData));
             JObject opspRegRequest = new JObject();
             JObject reqToSave = new JObject();
             opspRegRequest.Add("mdtrtinfo", JObject.Parse(JsonHelper.getDestValue(signInReq, "mdtrtinfo")));
@@ -55,8 +55,8 @@ namespace DordaVik.Business.Core.SelfServiceMachine.Process.OutPat
             rtnCenter.Add("validflag", 1);
             rtnCenter.Add("regstate", 1);
             rtnCenter.Add("type", 3);//HIS门诊挂号类型：1挂号/2退号/3门诊
-            Global.writeLog(data2.ToString());
-            if (mIS.saveOutpatRegisterInfo(data2, rtnCenter, reqToSave,out errMsg) != 0)
+            Global.writeLog(plainData.ToString());
+            if (mIS.saveOutpatRegisterInfo(plainData, rtnCenter, reqToSave,out errMsg) != 0)
             {
                 outParam = JsonHelper.setExceptionJson(-1, "中心登记成功但医保平台保存失败，请联系管理员！", errMsg).ToString();
                 return Exception(-1, "", outParam);
