@@ -1417,10 +1417,10 @@ namespace DordaVik.Business
                 outParam = JsonHelper.setExceptionJson(-1, "获取医保费用各项汇总金额", errMsg).ToString();
                 return -1;
             }
-            JObject joRtn1 = JObject.Parse(errMsg);
+            JObject joSumFee = JObject.Parse(errMsg);
             // A total of "" or "0" means no fee has reached the middle layer yet, so the operator
             // is told to upload fees first.
-            if (JsonHelper.getDestValue(joRtn1, "data.Sumamt") == "" || JsonHelper.getDestValue(joRtn1, "data.Sumamt") == "0")
+            if (JsonHelper.getDestValue(joSumFee, "data.Sumamt") == "" || JsonHelper.getDestValue(joSumFee, "data.Sumamt") == "0")
             {
                 outParam = "请先右击选择【医保费用上传】！";
                 return -1;
@@ -1475,20 +1475,20 @@ namespace DordaVik.Business
                 outParam = JsonHelper.setExceptionJson(-1, "getPatDiagnoses", errMsg).ToString();
                 return -1;
             }
-            JObject joRtn2 = new JObject();
-            joRtn2 = JObject.Parse(errMsg);
+            JObject joHisRtnInfo = new JObject();
+            joHisRtnInfo = JObject.Parse(errMsg);
 
             ///展示出院结算
-            if (showDischargeRegisterForm(funNO, joRtn1, joRtn2, out outParam) != 0)
+            if (showDischargeRegisterForm(funNO, joSumFee, joHisRtnInfo, out outParam) != 0)
             {
                 outParam = JsonHelper.setExceptionJson(-1, "展示出院预结算界面", outParam).ToString();
                 return -1;
             }
             JObject joDischargeInfo = JObject.Parse(outParam);
-            JObject joRtn3 = JObject.Parse(JsonHelper.getDestValue(joDischargeInfo, "Settlement"));
+            JObject joSettlInpar = JObject.Parse(JsonHelper.getDestValue(joDischargeInfo, "Settlement"));
 
             JObject joRtn = new JObject();
-            joRtn.Add("data", joRtn3);
+            joRtn.Add("data", joSettlInpar);
 
             ///请求医保预结算接口
             joRtn = invoker.invokeCenterService(funNO, JsonHelper.setCenterInpar(funNO, joRtn));//平台结算
@@ -1518,8 +1518,8 @@ namespace DordaVik.Business
                 return -1;
             }
 
-            JObject joRtn4 = JObject.Parse(outParam);
-            if (showSettlementForm(joRtn4, out outParam) != 0)
+            JObject joConverted = JObject.Parse(outParam);
+            if (showSettlementForm(joConverted, out outParam) != 0)
             {
                 outParam = JsonHelper.setExceptionJson(-1, "结算信息展示", outParam).ToString();
                 return -1;
