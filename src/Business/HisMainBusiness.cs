@@ -1391,11 +1391,11 @@ namespace DordaVik.Business
                 }
             }
 
-            JObject joRtn3 = new JObject();
+            JObject joConverted = new JObject();
             // outParam holds the converted settlement JSON from convertSettlementWithInsuCode at
             // this point. The reconciliation check does not overwrite it.
-            joRtn3 = JObject.Parse(outParam);
-            if (showSettlementForm(joRtn3, out outParam) != 0)
+            joConverted = JObject.Parse(outParam);
+            if (showSettlementForm(joConverted, out outParam) != 0)
             {
                 outParam = JsonHelper.setExceptionJson(-1, "结算信息展示", outParam).ToString();
                 return -1;
