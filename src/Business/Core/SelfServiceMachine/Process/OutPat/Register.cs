@@ -15,18 +15,18 @@ namespace DordaVik.Business.Core.SelfServiceMachine.Process.OutPat
         public override CallResult Process(JObject input)
         {
             #region 开始挂号
-            JObject signInReq = (JObject)input.DeepClone();
+            JObject regInfo = (JObject)input.DeepClone();
             
-            JObject data = JObject.Parse(JsonHelper.getDestProperty(signInReq, "data"));
+            JObject data = JObject.Parse(JsonHelper.getDestProperty(regInfo, "data"));
             // One copy is wrapped by setCenterInpar and sent to the centre. The other is wrapped
             // by setCenterInpar_plain, used for the log and kept for saving.
-            JObject plainData = JObject.Parse(JsonHelper.getDestProperty(signInReq, "data"));
+            JObject plainData = JObject.Parse(JsonHelper.getDestProperty(regInfo, "data"));
             data = JObject.Parse(JsonHelper.setCenterInpar("2201", data));
             plainData = JObject.Parse(JsonHelper.setCenterInpar_plain("2201", plainData));
             JObject opspRegRequest = new JObject();
             JObject reqToSave = new JObject();
-            opspRegRequest.Add("mdtrtinfo", JObject.Parse(JsonHelper.getDestValue(signInReq, "mdtrtinfo")));
-            opspRegRequest.Add("diseinfo", JArray.Parse(JsonHelper.getDestValue(signInReq, "diseinfo")));
+            opspRegRequest.Add("mdtrtinfo", JObject.Parse(JsonHelper.getDestValue(regInfo, "mdtrtinfo")));
+            opspRegRequest.Add("diseinfo", JArray.Parse(JsonHelper.getDestValue(regInfo, "diseinfo")));
             JObject rtnCenter = invoker.invokeCenterService("2201", data);
             if (JsonHelper.parseCenterRtnValue(rtnCenter, out errMsg) != 0)
             {
@@ -36,7 +36,7 @@ namespace DordaVik.Business.Core.SelfServiceMachine.Process.OutPat
             // Every later step reads this id from Global.pat, so it must be set before anything
             // else runs.
             Global.pat.mdtrtID = JsonHelper.getDestValue(rtnCenter, "output.data.mdtrt_id");
-            string patInfo = JsonHelper.getDestValue(signInReq, "patInfo");
+            string patInfo = JsonHelper.getDestValue(regInfo, "patInfo");
             if (hBus.insertPatCurInsuInfo(patInfo, out outParam) != 0)
             {
                 // A failure to store the insurance info stops the step only if the operator
