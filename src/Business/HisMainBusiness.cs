@@ -1260,15 +1260,15 @@ namespace DordaVik.Business
             JObject joRtn = new JObject();
             try
             {
-                JObject joIpt = cBus.DownDirecotry(funNO, inParam);
+                JObject joCenterRtn = cBus.DownDirecotry(funNO, inParam);
 
-                if (JsonHelper.parseCenterRtnValue(joIpt, out errMsg) != 0)
+                if (JsonHelper.parseCenterRtnValue(joCenterRtn, out errMsg) != 0)
                 {
                     joRtn = JsonHelper.setExceptionJson(-100, "下载异常", errMsg);
                     return joRtn;
                 }
-                string fileName = JsonHelper.getDestValue(joIpt, "output.filename");
-                JObject joSave = cBus.SaveFile(joIpt, inParam);
+                string fileName = JsonHelper.getDestValue(joCenterRtn, "output.filename");
+                JObject joSave = cBus.SaveFile(joCenterRtn, inParam);
                 if (JsonHelper.parseIrisRtnValue(joSave, out errMsg) != 0)
                 {
                     joRtn = JsonHelper.setExceptionJson(-100, "保存文件异常", errMsg);
