@@ -55,7 +55,7 @@ namespace DordaVik.Common
 							worksheet = (Microsoft.Office.Interop.Excel.Worksheet)workbook.Worksheets[k];
 						}
 						// The buffer always holds a full block plus the header. Only the first
-						// num2 + 1 rows are written later, so a short last sheet leaves the rest
+						// rowIndex + 1 rows are written later, so a short last sheet leaves the rest
 						// of the buffer unused.
 						string[,] array = new string[excelRow + 1L, columnNum];
 						for (int n = 0; n < columnNum; n++)
@@ -71,23 +71,23 @@ namespace DordaVik.Common
 
 						// This is the first table row for sheet k. For example, sheet 2 starts at
 						// row 65535.
-						int num = int.Parse(((k - 1) * excelRow).ToString());
+						int startRow = int.Parse(((k - 1) * excelRow).ToString());
 						int i = 0;
-						int num2 = 0;
-						int num3;
+						int rowIndex = 0;
+						int endRow;
 						// Every sheet except the last ends at excelRow * k. The last sheet ends at
 						// the table's row count.
 						if (excelRow * k < rowNum)
 						{
-							num3 = int.Parse((excelRow * k).ToString());
+							endRow = int.Parse((excelRow * k).ToString());
 						}
 						else
 						{
-							num3 = (int)rowNum;
+							endRow = (int)rowNum;
 						}
-						for (i = num; i < num3; i++)
+						for (i = startRow; i < endRow; i++)
 						{
-							num2++;
+							rowIndex++;
 							for (int j = 0; j < columnNum; j++)
 							{
 								object obj = tmpDataTable.Rows[i][tmpDataTable.Columns[j].ToString()];
@@ -95,20 +95,20 @@ namespace DordaVik.Common
 								// ID numbers keep leading zeros and are not turned into numbers or
 								// dates. A DBNull value becomes just the apostrophe, which shows
 								// as an empty cell.
-								array[num2, j] = ((obj == null) ? "" : ("'" + obj.ToString().Trim()));
+								array[rowIndex, j] = ((obj == null) ? "" : ("'" + obj.ToString().Trim()));
 							}
 							// This keeps the window responsive while large tables are copied row
 							// by row.
 							System.Windows.Forms.Application.DoEvents();
 						}
 
-						c = worksheet.Range[worksheet.Cells[1, 1], worksheet.Cells[num2 + 1, columnNum]];
+						c = worksheet.Range[worksheet.Cells[1, 1], worksheet.Cells[rowIndex + 1, columnNum]];
 						// The whole block is written in one COM call, because writing cell by cell
 						// would be far slower.
 						c.Value2 = array;
 						worksheet.Columns.EntireColumn.AutoFit();
 						m_xlApp.WindowState = XlWindowState.xlMaximized;
-						c = worksheet.Range[worksheet.Cells[1, 1], worksheet.Cells[num2 + 1, columnNum]];
+						c = worksheet.Range[worksheet.Cells[1, 1], worksheet.Cells[rowIndex + 1, columnNum]];
 						c.Font.Size = 9;
 						c.RowHeight = 14.25;
 						c.Borders.LineStyle = 1;
