@@ -234,15 +234,15 @@ namespace DordaVik.Common
         /// <returns></returns>
         private static bool EnumWindowsProc(IntPtr hwnd, uint lParam)
 		{
-			uint num = 0u;
+			uint processId = 0u;
 			// Only visible parentless windows are taken, so hidden helper windows are passed over.
 			// The first one owned by the process ends the enumeration.
 			if (GetParent(hwnd) == IntPtr.Zero && IsWindowVisible(new HandleRef(null, hwnd)))
 			{
-				GetWindowThreadProcessId(hwnd, ref num);
-				if (num == lParam)
+				GetWindowThreadProcessId(hwnd, ref processId);
+				if (processId == lParam)
 				{
-					processWnd[num] = hwnd;
+					processWnd[processId] = hwnd;
 					// Clears the last error so the caller can tell this deliberate stop apart from
 					// a real EnumWindows failure.
 					SetLastError(0u);
