@@ -28,7 +28,7 @@ namespace DordaVik.Common
 			m_xlApp.DisplayAlerts = false;
 			m_xlApp.Visible = false;
 			Microsoft.Office.Interop.Excel.Workbooks workbooks = m_xlApp.Workbooks;
-			Microsoft.Office.Interop.Excel.Workbook workbook = workbooks.Add((object)XlWBATemplate.xlWBATWorksheet);
+			Microsoft.Office.Interop.Excel.Workbook workbook = workbooks.Add(XlWBATemplate.xlWBATWorksheet);
 			Microsoft.Office.Interop.Excel.Worksheet worksheet = (Microsoft.Office.Interop.Excel.Worksheet)workbook.Worksheets[1];
 			try
 			{
@@ -327,7 +327,7 @@ namespace DordaVik.Common
 				{
 					if (m_DataView.Columns[j].Visible)
 					{
-						text = text + m_DataView.Columns[j].HeaderText.ToString() + Convert.ToChar(9).ToString();
+						text = text + m_DataView.Columns[j].HeaderText + Convert.ToChar(9).ToString();
 					}
 				}
 				streamWriter.WriteLine(text);
