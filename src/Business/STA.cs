@@ -751,7 +751,7 @@ namespace DordaVik.Business
                     // Inpatient registration reuses the outpatient form, showing the password box
                     // and its label.
                     or.tbPassword.Visible = true;
-                    or.uiLabel36.Visible = true;
+                    or.lblPassword.Visible = true;
 
                     var dtiit = (DataTable)or.dblkcbxInsuranceType.DataSource;
                     // p is only recorded and not read afterwards.

@@ -28,7 +28,7 @@ namespace DordaVik.Forms
         public CheckBox Chk_RelTtpFlag;
         public CheckBox chkAcctUsedFlag;
         public TextBox tbPassword;
-        public Label uiLabel36;
+        public Label lblPassword;
         private Button btnOK;
         private Button btnCancel;
 
@@ -89,9 +89,9 @@ namespace DordaVik.Forms
                 dgvDiagnose.Columns.Add(new DataGridViewTextBoxColumn { Name = cols[i, 0], DataPropertyName = cols[i, 0], HeaderText = cols[i, 1], FillWeight = i == 2 ? 200 : 100 });
             Controls.Add(dgvDiagnose);
 
-            uiLabel36 = new Label { Text = "卡密码：", Visible = false, Location = new Point(12, 433), Size = new Size(85, 23) };
+            lblPassword = new Label { Text = "卡密码：", Visible = false, Location = new Point(12, 433), Size = new Size(85, 23) };
             tbPassword = new TextBox { PasswordChar = '*', Visible = false, Location = new Point(100, 430), Size = new Size(160, 23) };
-            Controls.Add(uiLabel36);
+            Controls.Add(lblPassword);
             Controls.Add(tbPassword);
             if (errMsg != "") Controls.Add(new Label { Text = errMsg, ForeColor = Color.Red, Location = new Point(12, 402), Size = new Size(676, 20) });
 
