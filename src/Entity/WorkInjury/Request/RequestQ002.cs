@@ -4,7 +4,7 @@ namespace DordaVik.Entity.WorkInjury.Request
 {
     /// <summary>
     /// This type is separate from Insu.Request.RequestQ002 and does not inherit from ReqBase1101.
-    /// Its only property is named MdtrtcertType but is serialized as psn_no.
+    /// Its only property is the person number, serialized as psn_no.
     /// </summary>
     class RequestQ002
     {
@@ -12,6 +12,6 @@ namespace DordaVik.Entity.WorkInjury.Request
         /// 人员编号
         /// </summary>
         [Newtonsoft.Json.JsonProperty("psn_no")]
-        public string MdtrtcertType { get; set; }
+        public string PsnNo { get; set; }
     }
 }
