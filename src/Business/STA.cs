@@ -218,11 +218,11 @@ namespace DordaVik.Business
                     queryData.Add("outBizNo", outBizNo);
                     queryData.Add("extData", "");
 
-                    JObject invwlfCfcate = new JObject();
-                    invwlfCfcate.Add("orgId", Global.inf.hospitalNO);
-                    invwlfCfcate.Add("transType", "cn.nhsa.ec.auth");
-                    invwlfCfcate.Add("data", queryData);
-                    invwlfCfcate.Add("extra", "");
+                    JObject authInput = new JObject();
+                    authInput.Add("orgId", Global.inf.hospitalNO);
+                    authInput.Add("transType", "cn.nhsa.ec.auth");
+                    authInput.Add("data", queryData);
+                    authInput.Add("extra", "");
                     // outParam is still the empty string at this point, so JObject.Parse throws
                     // and this branch always ends in the catch block with a -1 result.
                     if (JsonHelper.getDestValue(JObject.Parse(outParam), "code") != "0")
