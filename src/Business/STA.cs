@@ -411,7 +411,7 @@ namespace DordaVik.Business
             p01_1402.Add(pp);
 
             JObject query = new JObject();
-            query.Add("code", "09010054");
+            query.Add("code", MIIrisServices.CONVERT_PAT_INFO);
             query.Add("params", p01_1402);
 
             InvokeHelper invoker = new InvokeHelper();
