@@ -27,7 +27,7 @@ namespace DordaVik.Business.Core.SelfServiceMachine.Process.ReadCard
             infos.Add(info);
 
             JObject convertParam = new JObject();
-            convertParam.Add("code", "09010054");
+            convertParam.Add("code", MIIrisServices.CONVERT_PAT_INFO);
             convertParam.Add("params", infos);
 
             InvokeHelper ih = new InvokeHelper();
