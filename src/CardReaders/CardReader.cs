@@ -297,13 +297,13 @@ namespace DordaVik.CardReaders
 
             // The reply must be valid JSON, or JObject.Parse throws. There is no try block here,
             // so such exceptions, and any rethrown by NationEcTrans, reach the caller.
-            if ((string)JsonHelper.getDestValue(JObject.Parse(OutBuff), "code") != "0")
+            if (JsonHelper.getDestValue(JObject.Parse(OutBuff), "code") != "0")
             {
                 OutBuff = "调用刷脸认证接口" + nationECInput.transType + "失败：" + OutBuff;
                 return -1;
             }
 
-            string authNo = (string)JsonHelper.getDestValue(JObject.Parse(OutBuff), "data.authNo");
+            string authNo = JsonHelper.getDestValue(JObject.Parse(OutBuff), "data.authNo");
 
             //2、人脸核验结果查验
             AuthCheckData authCheckData = new AuthCheckData();
@@ -325,7 +325,7 @@ namespace DordaVik.CardReaders
             nationECInput.transType = "cn.nhsa.auth.check";
             // The same API instance is reused, so both steps go to the same ecURL.
             _ = nationECCodeAPI.NationEcTrans(nationECInput, out OutBuff);
-            if ((string)JsonHelper.getDestValue(JObject.Parse(OutBuff), "code") != "0")
+            if (JsonHelper.getDestValue(JObject.Parse(OutBuff), "code") != "0")
             {
                 OutBuff = "调用刷脸认证接口" + nationECInput.transType + "失败：" + OutBuff;
                 return -1;
@@ -333,11 +333,11 @@ namespace DordaVik.CardReaders
 
             // These patient fields are filled only after both steps return code "0". On any
             // earlier failure, the previous patient values stay in place.
-            Variables.Global.pat.ecToken = (string)JsonHelper.getDestValue(JObject.Parse(OutBuff), "data.ecToken");
-            Variables.Global.pat.name = (string)JsonHelper.getDestValue(JObject.Parse(OutBuff), "data.userName");
-            Variables.Global.pat.IDType = (string)JsonHelper.getDestValue(JObject.Parse(OutBuff), "data.idType");
-            Variables.Global.pat.IDNO = (string)JsonHelper.getDestValue(JObject.Parse(OutBuff), "data.idNo");
-            Variables.Global.pat.insuplc_admdvs = (string)JsonHelper.getDestValue(JObject.Parse(OutBuff), "data.insuOrg");
+            Variables.Global.pat.ecToken = JsonHelper.getDestValue(JObject.Parse(OutBuff), "data.ecToken");
+            Variables.Global.pat.name = JsonHelper.getDestValue(JObject.Parse(OutBuff), "data.userName");
+            Variables.Global.pat.IDType = JsonHelper.getDestValue(JObject.Parse(OutBuff), "data.idType");
+            Variables.Global.pat.IDNO = JsonHelper.getDestValue(JObject.Parse(OutBuff), "data.idNo");
+            Variables.Global.pat.insuplc_admdvs = JsonHelper.getDestValue(JObject.Parse(OutBuff), "data.insuOrg");
             // The ecToken doubles as the visit certificate number, and the identity fields double
             // as the certificate fields. VerifyPin later reads both.
             Variables.Global.pat.mdtrtcertNO = Variables.Global.pat.ecToken;
@@ -351,39 +351,39 @@ namespace DordaVik.CardReaders
         public SettleNotifyData GetSettleNotifyData(JObject joIn, JObject joSettlementRtn)
         {
             SettleNotifyData settleNotifyData = new SettleNotifyData();
-            settleNotifyData.outBizNo = (string)JsonHelper.getDestValue(joIn, "outBizNo");
-            settleNotifyData.medicalSettleState =(string)JsonHelper.getDestValue(joIn, "medicalSettleState");
-            settleNotifyData.authNo =(string)JsonHelper.getDestValue(joIn, "authNo");
-            settleNotifyData.totalFee = (string)JsonHelper.getDestValue(joIn, "medfee_sumamt");
-            settleNotifyData.bizType = (string)JsonHelper.getDestValue(joIn, "bizType");
-            settleNotifyData.idNo = (string)JsonHelper.getDestValue(joIn, "idNo");
-            settleNotifyData.userName = (string)JsonHelper.getDestValue(joIn, "userName");
+            settleNotifyData.outBizNo = JsonHelper.getDestValue(joIn, "outBizNo");
+            settleNotifyData.medicalSettleState =JsonHelper.getDestValue(joIn, "medicalSettleState");
+            settleNotifyData.authNo =JsonHelper.getDestValue(joIn, "authNo");
+            settleNotifyData.totalFee = JsonHelper.getDestValue(joIn, "medfee_sumamt");
+            settleNotifyData.bizType = JsonHelper.getDestValue(joIn, "bizType");
+            settleNotifyData.idNo = JsonHelper.getDestValue(joIn, "idNo");
+            settleNotifyData.userName = JsonHelper.getDestValue(joIn, "userName");
             // The settle time is the local time at the moment this object is built, not a time
             // taken from the settlement reply.
             settleNotifyData.setlTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             settleNotifyData.hospitalName = Variables.Global.inf.hospitalNO;
-            settleNotifyData.doctorName = (string)JsonHelper.getDestValue(joIn, "doctorName");
-            settleNotifyData.failReason = (string)JsonHelper.getDestValue(joIn, "failReason");
+            settleNotifyData.doctorName = JsonHelper.getDestValue(joIn, "doctorName");
+            settleNotifyData.failReason = JsonHelper.getDestValue(joIn, "failReason");
 
             // The amount fields are filled only when the state contains "SUCCESS". Otherwise they
             // stay null and are serialized as null.
             if (settleNotifyData.medicalSettleState.Contains("SUCCESS"))
             {
-                settleNotifyData.medicalSettleNo = (string)JsonHelper.getDestValue(joSettlementRtn, "setl_id");
+                settleNotifyData.medicalSettleNo = JsonHelper.getDestValue(joSettlementRtn, "setl_id");
                 settleNotifyData.ownAmt = Variables.Global.Set.psnCashAmt.ToString();
                 // hifAmt is the sum of three settlement fields. For example, 10 + 20 + 5 gives
                 // "35".
                 settleNotifyData.hifAmt = (Variables.Global.Set.psnAcctAmt + Variables.Global.Set.ybAmt +Variables.Global.Set.hospAmt).ToString();
-                settleNotifyData.acctAmt = (string)JsonHelper.getDestValue(joSettlementRtn, "acct_pay");
-                settleNotifyData.hifpAmt = (string)JsonHelper.getDestValue(joSettlementRtn, "hifp_pay");
-                settleNotifyData.hifmiAmt = (string)JsonHelper.getDestValue(joSettlementRtn, "hifob_pay");
-                settleNotifyData.cvlservAmt = (string)JsonHelper.getDestValue(joSettlementRtn, "cvlserv_pay");
-                settleNotifyData.maAmt = (string)JsonHelper.getDestValue(joSettlementRtn, "maf_pay");
-                settleNotifyData.hosPreAmt = (string)JsonHelper.getDestValue(joSettlementRtn, "hosp_part_amt");
-                settleNotifyData.medOverLmtAmt = (string)JsonHelper.getDestValue(joSettlementRtn, "overlmt_selfpay");
+                settleNotifyData.acctAmt = JsonHelper.getDestValue(joSettlementRtn, "acct_pay");
+                settleNotifyData.hifpAmt = JsonHelper.getDestValue(joSettlementRtn, "hifp_pay");
+                settleNotifyData.hifmiAmt = JsonHelper.getDestValue(joSettlementRtn, "hifob_pay");
+                settleNotifyData.cvlservAmt = JsonHelper.getDestValue(joSettlementRtn, "cvlserv_pay");
+                settleNotifyData.maAmt = JsonHelper.getDestValue(joSettlementRtn, "maf_pay");
+                settleNotifyData.hosPreAmt = JsonHelper.getDestValue(joSettlementRtn, "hosp_part_amt");
+                settleNotifyData.medOverLmtAmt = JsonHelper.getDestValue(joSettlementRtn, "overlmt_selfpay");
                 settleNotifyData.mafAmt = "";
                 settleNotifyData.cvlservDedcAmt = "";
-                settleNotifyData.balance = (string)JsonHelper.getDestValue(joSettlementRtn, "balc");
+                settleNotifyData.balance = JsonHelper.getDestValue(joSettlementRtn, "balc");
             }
             return settleNotifyData;
         }
@@ -411,7 +411,7 @@ namespace DordaVik.CardReaders
             // return value.
             _ = nationECCodeAPI.NationEcTrans(nationECInput, out OutBuff);
 
-            if ((string)JsonHelper.getDestValue(JObject.Parse(OutBuff), "code") != "0")
+            if (JsonHelper.getDestValue(JObject.Parse(OutBuff), "code") != "0")
             {
                 OutBuff = "调用刷脸认证接口" + nationECInput.transType + "失败：" + OutBuff;
                 return -1;
