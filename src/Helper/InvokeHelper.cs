@@ -34,15 +34,13 @@ namespace DordaVik.Helper
         public JObject invokeIrisService(string data, string serviceDesc)
         {
             string result = "";
-            string outputData = "";
             JObject joResult = new JObject();
             
             try
             {
-                outputData = serviceURL;
                 System.Net.ServicePointManager.ServerCertificateValidationCallback = delegate (object s, X509Certificate certificate, X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors) { return sslPolicyErrors == System.Net.Security.SslPolicyErrors.None; };
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-                HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(outputData);
+                HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(serviceURL);
                 byte[] bytes = System.Text.Encoding.GetEncoding("UTF-8").GetBytes(data);
                 webRequest.Method = "POST";
                 webRequest.ContentLength = bytes.Length;
@@ -178,8 +176,7 @@ namespace DordaVik.Helper
         /// <param name="funNo"></param>
         private void prepareCallCenter(string funNo)
         {
-            string data = Global.inf.centerURL;
-            Global.curEvt.URL = data;
+            Global.curEvt.URL = Global.inf.centerURL;
         }
         /// <param name="funNO"></param>
         /// <param name="data">JObject</param>
