@@ -359,10 +359,7 @@ namespace DordaVik
                                 {
                                     // Answering Yes keeps the registration going even though the
                                     // insured-info insert failed.
-                                    if (DialogResult.Yes == MessageBox.Show(outParam, " 是否继续？ ", MessageBoxButtons.YesNo))
-                                    {
-                                    }
-                                    else
+                                    if (DialogResult.Yes != MessageBox.Show(outParam, " 是否继续？ ", MessageBoxButtons.YesNo))
                                     {
                                         errRtn = JsonHelper.setExceptionJson(-1, "插入患者本次就诊用的参保信息，请联系管理员！", outParam).ToString();
                                         return errRtn;
@@ -667,10 +664,7 @@ namespace DordaVik
             {
                 // Answering Yes continues with the center registration in place even though the
                 // local insert failed.
-                if (DialogResult.Yes == MessageBox.Show(outParam, " 是否继续？ ", MessageBoxButtons.YesNo))
-                {
-                }
-                else
+                if (DialogResult.Yes != MessageBox.Show(outParam, " 是否继续？ ", MessageBoxButtons.YesNo))
                 {
                     return JsonHelper.setExceptionJson(-1, "插入患者本次就诊用的参保信息，请联系管理员！是否继续？", outParam);
                 }
