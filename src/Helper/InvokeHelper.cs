@@ -571,7 +571,7 @@ Global.writeLog("1");
                 joChildren.Add("updateUserID", Global.user.ID);
                 joChildren.Add("psn_no", Global.pat.psn_no);
                 jarr.Add(joChildren);
-                paraIn.code = "09010021";
+                paraIn.code = Business.MIIrisServices.SAVE_CENTER_LOG;
                 paraIn.Add("params", jarr);
                 result = this.invokeInsuService(paraIn.ToString(), "保存日志到数据库").ToString();
             }
