@@ -1591,12 +1591,12 @@ namespace DordaVik
                         return errRtn;
 
                     case "CenterQuery":           //中心查询
-                        STA centerQueryForm = new STA();
-                        Thread centerInquiryForm = new Thread(centerQueryForm.CenterQuery);  // 声明线程
-                        centerInquiryForm.SetApartmentState(ApartmentState.STA);       // 设置线程的状态为STA
-                        centerInquiryForm.IsBackground = true;
-                        centerInquiryForm.Start();
-                        centerInquiryForm.Join();
+                        STA centerQuery = new STA();
+                        Thread threadCenterQuery = new Thread(centerQuery.CenterQuery);  // 声明线程
+                        threadCenterQuery.SetApartmentState(ApartmentState.STA);       // 设置线程的状态为STA
+                        threadCenterQuery.IsBackground = true;
+                        threadCenterQuery.Start();
+                        threadCenterQuery.Join();
                         break;
 
 
