@@ -239,16 +239,16 @@ namespace DordaVik.CardReaders
             OutBuff = "";
             try
             {
-                EcQueryData eCTokenData = new EcQueryData();
-                eCTokenData.orgId = Variables.Global.inf.hospitalNO;
-                eCTokenData.operatorId = Variables.Global.user.ID;
-                eCTokenData.operatorName = Variables.Global.user.name;
-                eCTokenData.officeId = Variables.Global.user.officeID;
-                eCTokenData.officeName = Variables.Global.user.officeName;
-                eCTokenData.businessType = Variables.Global.pat.card.ecBizType;
+                EcQueryData ecQueryData = new EcQueryData();
+                ecQueryData.orgId = Variables.Global.inf.hospitalNO;
+                ecQueryData.operatorId = Variables.Global.user.ID;
+                ecQueryData.operatorName = Variables.Global.user.name;
+                ecQueryData.officeId = Variables.Global.user.officeID;
+                ecQueryData.officeName = Variables.Global.user.officeName;
+                ecQueryData.businessType = Variables.Global.pat.card.ecBizType;
 
                 NationECInput nationECInput = new NationECInput();
-                nationECInput.data = eCTokenData;
+                nationECInput.data = ecQueryData;
                 nationECInput.orgId = Variables.Global.inf.hospitalNO;
                 nationECInput.transType = "ec.query";
                 nationECInput.extra = "";
@@ -275,17 +275,17 @@ namespace DordaVik.CardReaders
             Variables.Global.pat.card.outBizNo = DateTime.Now.ToString("yyyyMMddHHmmss") + Variables.Global.inf.hospitalNO + rInt.ToString().Substring(0, 5);
 
             //1、人脸核验授权
-            EcAuthData eCTokenData = new EcAuthData();
-            eCTokenData.orgId = Variables.Global.inf.hospitalNO;
-            eCTokenData.operatorId = Variables.Global.user.ID;
-            eCTokenData.operatorName = Variables.Global.user.name;
-            eCTokenData.officeId = Variables.Global.user.officeID;
-            eCTokenData.officeName = Variables.Global.user.officeName;
-            eCTokenData.businessType = Variables.Global.pat.card.ecBizType;
-            eCTokenData.outBizNo = Variables.Global.pat.card.outBizNo;
+            EcAuthData ecAuthData = new EcAuthData();
+            ecAuthData.orgId = Variables.Global.inf.hospitalNO;
+            ecAuthData.operatorId = Variables.Global.user.ID;
+            ecAuthData.operatorName = Variables.Global.user.name;
+            ecAuthData.officeId = Variables.Global.user.officeID;
+            ecAuthData.officeName = Variables.Global.user.officeName;
+            ecAuthData.businessType = Variables.Global.pat.card.ecBizType;
+            ecAuthData.outBizNo = Variables.Global.pat.card.outBizNo;
 
             NationECInput nationECInput = new NationECInput();
-            nationECInput.data = eCTokenData;
+            nationECInput.data = ecAuthData;
             nationECInput.orgId = Variables.Global.inf.hospitalNO;
             nationECInput.transType = "cn.nhsa.ec.auth";
             nationECInput.extra = "";
