@@ -484,8 +484,8 @@ namespace DordaVik
                             errRtn = JsonHelper.setExceptionJson(-1, "查询患者云平台登记信息", outParam).ToString();
                             return errRtn;
                         }
-                        JObject queryQueryLoginInfo_ct = JObject.Parse(outParam);
-                        Global.pat.insuType = JsonHelper.getDestValue(queryQueryLoginInfo_ct, "data.InsuType");
+                        JObject joRegister = JObject.Parse(outParam);
+                        Global.pat.insuType = JsonHelper.getDestValue(joRegister, "data.InsuType");
                         if (Global.pat.insuType == "410")     // 工伤
                         {
                             Global.pat.isWorkInjury = true;
